@@ -1,0 +1,47 @@
+using UnityEngine;
+
+/// <summary>
+/// Test screen that writes typed numbers into a SafeFloat and a SafeInt and shows the value read
+/// back next to its four stored bytes.
+/// </summary>
+public class SafeNumbersTest : MonoBehaviour
+
+
+{
+	public SafeFloat mySafeFloat = new SafeFloat (0.0f);
+	public SafeInt mySafeInt = new SafeInt (42);
+
+	string floatInputText="0";
+	string intInputText="0";
+
+	void OnGUI()
+	{	
+		GUILayout.Label ("Get value: "+mySafeFloat.val);
+		GUILayout.Label("b0: "+(int)mySafeFloat.b0);
+		GUILayout.Label("b1: "+(int)mySafeFloat.b1);
+		GUILayout.Label("b2: "+(int)mySafeFloat.b2);
+		GUILayout.Label("b3: "+(int)mySafeFloat.b3);
+
+		floatInputText = GUILayout.TextField(floatInputText); 
+		// This parses on every GUI event. Text that is not a number, including an empty field,
+		// makes float.Parse throw, and the stored value stays as it was.
+		mySafeFloat.val = float.Parse( floatInputText );
+
+		GUILayout.Space (50);
+
+
+		GUILayout.Label ("Get value: "+mySafeInt.val);
+		GUILayout.Label("b0: "+(int)mySafeInt.b0);
+		GUILayout.Label("b1: "+(int)mySafeInt.b1);
+		GUILayout.Label("b2: "+(int)mySafeInt.b2);
+		GUILayout.Label("b3: "+(int)mySafeInt.b3);
+
+		intInputText = GUILayout.TextField(intInputText); 
+		mySafeInt.val = int.Parse( intInputText );
+
+
+
+
+	}
+
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class VersionInfo : MonoBehaviour {
+	public int revisionNumber;
+	public int micro;
+}	
