@@ -10,6 +10,11 @@ using System.Xml;
 public class GameState : MonoBehaviour
 {
 	/// <summary>
+	/// Team numbers as used everywhere: guards 0, thieves 1.
+	/// </summary>
+	public enum PlayerTeam { GUARD = 0, THIEV = 1 }
+
+	/// <summary>
 	/// Set in both Awake and OnEnable, so the last enabled GameState wins.
 	/// </summary>
 	public static GameState instance = null;

@@ -438,7 +438,7 @@ public class LobbyState : MonoBehaviour
                 {
                     Server.setTeam(player, (player.team == 0) ? 1 : 0);
                 }
-                Server._instance.sendSystemChatMsg(string.Format("Admin switched all players"), true);
+                Server._instance.sendSystemChatMsg(string.Format("Admin switched all players"), true, true);
             }
 
             if (_gameState.match.opt_lockedTeams)
@@ -617,7 +617,7 @@ public class LobbyState : MonoBehaviour
             if (!b) break; 
         }
 
-        Server._instance.sendSystemChatMsg(string.Format("Admin shuffled all players"), true);
+        Server._instance.sendSystemChatMsg(string.Format("Admin shuffled all players"), true, true);
     }
 
 	void _drawTeam( int team )
@@ -704,7 +704,7 @@ public class LobbyState : MonoBehaviour
 				{
 					// Request a team switch
 					Server.setTeam(player, (team==0)?1:0);
-				    Server._instance.sendSystemChatMsg(string.Format((team==0)?"Admin moved {0} to Thieves":"Admin moved {0} to Guards", player.profile.username), true);
+				    Server._instance.sendSystemChatMsg(string.Format((team==0)?"Admin moved {0} to Thieves":"Admin moved {0} to Guards", player.profile.username), true, true);
                 }
 			}
 			

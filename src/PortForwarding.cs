@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Diagnostics;
+using Debug = UnityEngine.Debug;
 using System.Xml;
 
 using UnityEngine;
