@@ -626,6 +626,11 @@ public class NetPlayer : MonoBehaviour
 		}
 	}
 	
+	// Pooled bullets (Bullet, BulletManager) are sent on this view; the weapon index is not sent.
+	[RPC] void bullet(int bulletID, Vector3 startPos, int dir) { BulletManager.instance.shoot(null, bulletID, startPos, (ShotDirection)dir, 0); }
+	[RPC] void bulletHit(int bulletID, Vector3 hitPos, NetworkViewID hitViewID) { BulletManager.instance.onBulletHit(bulletID, hitPos, hitViewID); }
+	[RPC] void bulletHitEnv(int bulletID, Vector3 hitPos) { BulletManager.instance.onBulletHitEnv(bulletID, hitPos); }
+	
 	public List<InteractiveObjectTarget> stolenObjects = new List<InteractiveObjectTarget>();
 		
 	public Vector3 colliderCenterOrig = Vector3.zero;

@@ -134,7 +134,13 @@ namespace UnityEngine
 
 	public static class GUI
 	{
-		public static GUISkin skin = new GUISkin { name = "default" };
+		static GUISkin currentSkin = new GUISkin { name = "default" };
+		/// <summary>Set to null, the skin goes back to the default one.</summary>
+		public static GUISkin skin
+		{
+			get { return currentSkin; }
+			set { currentSkin = value ?? new GUISkin { name = "default" }; }
+		}
 		public static Color color = Color.white, backgroundColor = Color.white, contentColor = Color.white;
 		public static bool enabled = true, changed;
 		public static string tooltip = "";
@@ -240,7 +246,7 @@ namespace UnityEngine
 		{
 			lines.Clear(); buttonLabels.Clear(); fieldNames.Clear();
 			group = null; groupDepth = 0; nButton = nText = nToggle = nSlider = 0;
-			skin = new GUISkin { name = "default" }; enabled = true; color = Color.white; tooltip = ""; depth = 0;
+			skin = null; enabled = true; color = Color.white; tooltip = ""; depth = 0;
 			foreach (MonoBehaviour b in behaviours)
 			{
 				if (!b.isActiveAndEnabled) continue;
