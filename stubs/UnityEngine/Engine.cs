@@ -325,7 +325,6 @@ namespace UnityEngine
 		{
 			Behaviour sb = src as Behaviour;
 			if (sb != null) ((Behaviour)dst).isEnabled = sb.isEnabled;
-			dst.name = map[((Component)src).gameObject].name;
 			for (Type t = src.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
 			{
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))

@@ -20,8 +20,14 @@ namespace UnityEngine
 
 	public class Object
 	{
-		public string name = "";
+		string objectName = "";
 		internal bool destroyed;
+		/// <summary>A component's name is its game object's.</summary>
+		public string name
+		{
+			get { Component c = this as Component; return c != null && c.gameObject != null ? c.gameObject.name : objectName; }
+			set { Component c = this as Component; if (c != null && c.gameObject != null) c.gameObject.name = value; else objectName = value; }
+		}
 		public HideFlags hideFlags;
 
 		public static bool operator ==(Object a, Object b)
@@ -106,7 +112,6 @@ namespace UnityEngine
 		{
 			Component c = (Component)Activator.CreateInstance(t, true);
 			c.gameObject = this;
-			c.name = name;
 			components.Add(c);
 			return c;
 		}
