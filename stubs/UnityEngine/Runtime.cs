@@ -50,7 +50,7 @@ namespace UnityEngine
 	{
 		/// <summary>Every log line, also written to stderr.</summary>
 		public static event Action<string> Logged;
-		public static bool isDebugBuild { get { return true; } }
+		public static bool isDebugBuild { get { return false; } }
 		static void Write(string kind, object message)
 		{
 			string line = string.Format("[{0,8:F2}] {1}{2}", Time.time, kind, message);
