@@ -264,10 +264,17 @@ namespace UnityEngine
 		public static void FocusControl(string name) { focused = name ?? ""; }
 		public static string GetNameOfFocusedControl() { return focused; }
 
-		public static void Label(Rect r, string text) { Text(text); }
-		public static void Label(Rect r, string text, GUIStyle style) { Text(text); }
-		public static void Label(Rect r, GUIContent c) { Text(c.text); }
-		public static void Label(Rect r, GUIContent c, GUIStyle style) { Text(c.text); }
+		/// <summary>A label drawn again at once at another place (a shadow or outline) is one line.</summary>
+		static void RectLabel(string text)
+		{
+			string line = Plain(text);
+			if (group == null && lines.Count > 0 && lines[lines.Count - 1] == line) return;
+			Put(line);
+		}
+		public static void Label(Rect r, string text) { RectLabel(text); }
+		public static void Label(Rect r, string text, GUIStyle style) { RectLabel(text); }
+		public static void Label(Rect r, GUIContent c) { RectLabel(c.text); }
+		public static void Label(Rect r, GUIContent c, GUIStyle style) { RectLabel(c.text); }
 		public static void Box(Rect r, string text) { Text(text); }
 		public static void Box(Rect r, string text, GUIStyle style) { Text(text); }
 		public static void Box(Rect r, GUIContent c) { Text(c.text); }
