@@ -47,6 +47,12 @@ public class Restarter
         System.Diagnostics.Process.Start(fileName);
       }
     }
+    else if(fileName.EndsWith(".dll"))
+    {
+      // Run as a .dll by the .NET host (dotnet Game.dll) or by its launcher (Game): start the same way.
+      string host = System.Environment.ProcessPath;
+      System.Diagnostics.Process.Start(host, System.IO.Path.GetFileNameWithoutExtension(host) == "dotnet" ? "\"" + fileName + "\"" : "");
+    }
     else
     {
       System.Diagnostics.Process.Start(fileName);

@@ -279,7 +279,7 @@ public class Updater : MonoBehaviour {
 	
 	private static bool _haveWritingPermission() {
 		string appdataPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-		if (Application.dataPath.Contains(appdataPath)) return false;
+		if (appdataPath != string.Empty && Application.dataPath.Contains(appdataPath)) return false; // no Program Files folder off Windows
 		if (Application.dataPath.Contains("Program Files")) return false;
 		return true;
 	}

@@ -32,6 +32,13 @@ namespace UnityEngine
 		public static bool fixedClock;
 		static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
 
+		/// <summary>As the engine does, an exception thrown on another thread (a socket callback) is
+		/// logged and the process goes on.</summary>
+		static Engine()
+		{
+			System.Runtime.ExceptionServices.ExceptionHandling.SetUnhandledExceptionHandler(e => { Debug.LogException(e); return true; });
+		}
+
 		public static void RegisterScene(string name, Action build) { scenes.Add(new KeyValuePair<string, Action>(name, build)); }
 		public static IList<string> SceneNames { get { return scenes.Select(s => s.Key).ToList(); } }
 

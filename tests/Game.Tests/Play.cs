@@ -40,8 +40,8 @@ static class Play
 	{
 		for (float t = 0; t < seconds; t += 1f / 30f)
 		{
-			if (Screen.Contains(text)) return;
 			Engine.Step(1f / 30f);
+			if (Screen.Contains(text)) return;
 		}
 		Assert.Fail("'" + text + "' never showed; the screen:\n" + Screen);
 	}
