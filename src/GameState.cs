@@ -232,7 +232,6 @@ public class GameState : MonoBehaviour
 		if (dedicatedServer){
 			// Dedicated servers start with an empty password as soon as the scene runs.
 			Server_start(serverNameTxt, string.Empty);
-			useState("lobby");
 		}
 	}
 	

@@ -79,10 +79,16 @@ public class NetworkGame : MonoBehaviour
 		}
 	}
 	
+	/// <summary>
+	/// Errors that come together (kicked, then the lost connection) are all shown until dismissed.
+	/// </summary>
 	public void showError(string msg)
 	{
 		Debug.LogWarning("[NetworkGame] " + msg);
-		_errorMsg = msg;
+		if(!_errorMsg.Contains(msg))
+		{
+			_errorMsg = _errorMsg == string.Empty ? msg : _errorMsg + "\n" + msg;
+		}
 	}
 	
 	/// <summary>

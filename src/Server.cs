@@ -58,12 +58,12 @@ public class Server : MonoBehaviour {
   // ===========================================================================
   // GAME FLOW
 
-  public static void endMatch() {
+  public static void endMatch(bool guardsWin) {
     Debug.Log("End of match");
     GameState.instance.registerServer(false);
     
-    _instance.networkView.RPC("C_showResults", RPCMode.All, true);    
-    _instance.StartCoroutine(_instance._sendResultsToWebServer(true));
+    _instance.networkView.RPC("C_showResults", RPCMode.All, guardsWin);    
+    _instance.StartCoroutine(_instance._sendResultsToWebServer(guardsWin));
   }
 
   
@@ -74,7 +74,7 @@ public class Server : MonoBehaviour {
 
       if (Network.isServer && GameState.instance.countdown.val < 0) {
 	GameState.instance.gameMode.onMatchTimeout();
-	endMatch();
+	endMatch(true);
       }
     }
       
@@ -175,7 +175,7 @@ public class Server : MonoBehaviour {
     if (!Network.isServer)
       throw new System.Exception("Only server must receive this");
     
-    if (Network.isServer && NetPlayer.myNetPlayer.stok == stok) // we already verify the the server stok when we receive it!
+    if (Network.isServer && NetPlayer.myNetPlayer != null && NetPlayer.myNetPlayer.stok == stok) // we already verify the the server stok when we receive it!
       return;
 
     if (stok == np.stok) {
@@ -484,7 +484,7 @@ public class Server : MonoBehaviour {
 
     GameState.instance.match.thiefObjectiveName = string.Empty;
 
-    endMatch();
+    endMatch(false);
   }
 
   public void broadcastPlayerStatsUpdate() {
@@ -1435,7 +1435,7 @@ public class Server : MonoBehaviour {
       }
       
       
-      S_setProfile(np.networkView.viewID, NetPlayer.myNetPlayer.stok,
+      S_setProfile(np.networkView.viewID, np.stok,
 		   np.profile.serializePublicXML());
 
       networkView.RPC("C_setTeam", RPCMode.All, np.networkView.viewID, np.team);

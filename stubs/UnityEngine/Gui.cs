@@ -1,6 +1,6 @@
 // Stand-in for the game engine's immediate-mode GUI (UnityEngine: GUI, GUILayout, GUIStyle,
 // GUISkin, GUIContent, Event) drawn as a text screen: one line per control in draw order, a
-// horizontal group on one line; `[b3] Login` is button 3 (`[b3-]` disabled), `[t0] text` text
+// horizontal group on one line (a vertical one inside it breaks it into lines); `[b3] Login` is button 3 (`[b3-]` disabled), `[t0] text` text
 // field 0, `[x2]`/`[ 2]` toggle 2, `[s0] 1.0` slider 0. Terminal (Input.cs) feeds the clicks.
 using System;
 using System.Collections.Generic;
@@ -149,8 +149,10 @@ namespace UnityEngine
 
 		// ---- the screen of this pass ----
 		static readonly List<string> lines = new List<string>();
-		static StringBuilder group;
-		static int groupDepth;
+		/// <summary>Open layout groups, innermost last: a line being filled for a horizontal one,
+		/// null for a vertical one.</summary>
+		static readonly List<StringBuilder> groups = new List<StringBuilder>();
+		static StringBuilder group { get { return groups.Count > 0 ? groups[groups.Count - 1] : null; } }
 		static int nButton, nText, nToggle, nSlider;
 		static readonly List<string> buttonLabels = new List<string>(), fieldNames = new List<string>();
 		static string nextControlName, focused = "";
@@ -171,11 +173,25 @@ namespace UnityEngine
 			if (group != null) { if (group.Length > 0) group.Append("  "); group.Append(text); }
 			else lines.Add(text);
 		}
-		internal static void BeginGroup() { if (groupDepth++ == 0) group = new StringBuilder(); }
-		internal static void EndGroup()
+		internal static void BeginGroup(bool horizontal)
 		{
-			if (groupDepth == 0) return;
-			if (--groupDepth == 0) { string g = group.ToString(); group = null; Put(g); }
+			if (!horizontal) Flush();
+			groups.Add(horizontal ? new StringBuilder() : null);
+		}
+		internal static void EndGroup(bool horizontal)
+		{
+			int i = groups.FindLastIndex(g => (g != null) == horizontal);
+			if (i < 0) return;
+			while (groups.Count > i + 1) groups.RemoveAt(groups.Count - 1);
+			StringBuilder g = group;
+			groups.RemoveAt(i);
+			if (g != null) Put(g.ToString());
+		}
+		/// <summary>A column inside a row: what the open rows hold so far becomes lines of its own.</summary>
+		static void Flush()
+		{
+			foreach (StringBuilder g in groups)
+				if (g != null && g.Length > 0) { lines.Add(g.ToString()); g.Clear(); }
 		}
 		internal static void Text(string text) { Put(Plain(text)); }
 		internal static bool Button(string text)
@@ -213,7 +229,7 @@ namespace UnityEngine
 		{
 			int n = nSlider++;
 			float v;
-			if (enabled && pendingSlide.TryGetValue(n, out v)) { pendingSlide.Remove(n); value = Mathf.Clamp(v, min, max); changed = true; }
+			if (enabled && pendingSlide.TryGetValue(n, out v)) { pendingSlide.Remove(n); value = Mathf.Clamp(v, Mathf.Min(min, max), Mathf.Max(min, max)); changed = true; }
 			Put(string.Format(System.Globalization.CultureInfo.InvariantCulture, "[s{0}] {1:0.0##}", n, value));
 			return value;
 		}
@@ -245,14 +261,15 @@ namespace UnityEngine
 		static void Pass(List<MonoBehaviour> behaviours, Event e)
 		{
 			lines.Clear(); buttonLabels.Clear(); fieldNames.Clear();
-			group = null; groupDepth = 0; nButton = nText = nToggle = nSlider = 0;
+			groups.Clear(); nButton = nText = nToggle = nSlider = 0;
 			skin = null; enabled = true; color = Color.white; tooltip = ""; depth = 0;
 			foreach (MonoBehaviour b in behaviours)
 			{
 				if (!b.isActiveAndEnabled) continue;
 				Event.current = e;
 				Engine.Call(b, "OnGUI");
-				while (groupDepth > 0) EndGroup();
+				Flush();
+				groups.Clear();
 			}
 			Event.current = null;
 		}
@@ -340,23 +357,23 @@ namespace UnityEngine
 		public static float HorizontalSlider(float value, float min, float max, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] o) { return GUI.Slider(value, min, max); }
 		public static void Space(float pixels) { }
 		public static void FlexibleSpace() { }
-		public static void BeginHorizontal(params GUILayoutOption[] o) { GUI.BeginGroup(); }
-		public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] o) { GUI.BeginGroup(); }
-		public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] o) { GUI.BeginGroup(); GUI.Text(text); }
-		public static void EndHorizontal() { GUI.EndGroup(); }
-		public static void BeginVertical(params GUILayoutOption[] o) { }
-		public static void BeginVertical(GUIStyle style, params GUILayoutOption[] o) { }
-		public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] o) { GUI.Text(text); }
-		public static void EndVertical() { }
-		public static void BeginArea(Rect r) { }
-		public static void BeginArea(Rect r, GUIStyle style) { }
-		public static void BeginArea(Rect r, string text) { GUI.Text(text); }
-		public static void BeginArea(Rect r, string text, GUIStyle style) { GUI.Text(text); }
-		public static void EndArea() { }
-		public static Vector2 BeginScrollView(Vector2 pos, params GUILayoutOption[] o) { return pos; }
-		public static Vector2 BeginScrollView(Vector2 pos, GUIStyle style, params GUILayoutOption[] o) { return pos; }
-		public static Vector2 BeginScrollView(Vector2 pos, GUIStyle h, GUIStyle v, params GUILayoutOption[] o) { return pos; }
-		public static Vector2 BeginScrollView(Vector2 pos, bool alwaysH, bool alwaysV, params GUILayoutOption[] o) { return pos; }
-		public static void EndScrollView() { }
+		public static void BeginHorizontal(params GUILayoutOption[] o) { GUI.BeginGroup(true); }
+		public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] o) { GUI.BeginGroup(true); }
+		public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] o) { GUI.BeginGroup(true); GUI.Text(text); }
+		public static void EndHorizontal() { GUI.EndGroup(true); }
+		public static void BeginVertical(params GUILayoutOption[] o) { GUI.BeginGroup(false); }
+		public static void BeginVertical(GUIStyle style, params GUILayoutOption[] o) { GUI.BeginGroup(false); }
+		public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] o) { GUI.BeginGroup(false); GUI.Text(text); }
+		public static void EndVertical() { GUI.EndGroup(false); }
+		public static void BeginArea(Rect r) { GUI.BeginGroup(false); }
+		public static void BeginArea(Rect r, GUIStyle style) { GUI.BeginGroup(false); }
+		public static void BeginArea(Rect r, string text) { GUI.BeginGroup(false); GUI.Text(text); }
+		public static void BeginArea(Rect r, string text, GUIStyle style) { GUI.BeginGroup(false); GUI.Text(text); }
+		public static void EndArea() { GUI.EndGroup(false); }
+		public static Vector2 BeginScrollView(Vector2 pos, params GUILayoutOption[] o) { GUI.BeginGroup(false); return pos; }
+		public static Vector2 BeginScrollView(Vector2 pos, GUIStyle style, params GUILayoutOption[] o) { GUI.BeginGroup(false); return pos; }
+		public static Vector2 BeginScrollView(Vector2 pos, GUIStyle h, GUIStyle v, params GUILayoutOption[] o) { GUI.BeginGroup(false); return pos; }
+		public static Vector2 BeginScrollView(Vector2 pos, bool alwaysH, bool alwaysV, params GUILayoutOption[] o) { GUI.BeginGroup(false); return pos; }
+		public static void EndScrollView() { GUI.EndGroup(false); }
 	}
 }

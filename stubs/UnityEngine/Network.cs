@@ -134,7 +134,6 @@ namespace UnityEngine
 		internal static int listenPort;
 		internal static bool useNat;
 		static int me, nextPlayer = 1, nextView;
-		static bool closing;
 		static double lastPing, lastSync;
 		static TcpListener listener;
 		static Peer server;                                       // a client's connection
@@ -155,7 +154,7 @@ namespace UnityEngine
 			peers.Clear(); views.Clear(); buffer.Clear(); later.Clear();
 			server = null; listener = null; inbox = new ConcurrentQueue<Incoming>();
 			peerType = NetworkPeerType.Disconnected;
-			me = 0; nextPlayer = 1; nextView = 0; offset = 0; closing = false; lastPing = lastSync = 0;
+			me = 0; nextPlayer = 1; nextView = 0; offset = 0; lastPing = lastSync = 0;
 			maxConnections = 0; incomingPassword = ""; sendRate = 15; isMessageQueueRunning = true;
 		}
 		internal static void Hook() { Engine.FrameStarted -= Pump; Engine.FrameStarted += Pump; }
@@ -238,16 +237,13 @@ namespace UnityEngine
 
 		public static void Disconnect() { Shutdown(NetworkDisconnection.Disconnected); }
 		public static void Disconnect(int timeout) { Shutdown(NetworkDisconnection.Disconnected); }
-		/// <summary>Tells every script (OnDisconnectedFromServer, while isServer/isClient still hold), then closes.</summary>
+		/// <summary>Closes, then tells every script (OnDisconnectedFromServer) at the next pump: the
+		/// game changes its state right after its own Disconnect and takes a disconnect seen in the
+		/// lobby or match as a lost server.</summary>
 		static void Shutdown(NetworkDisconnection reason)
 		{
-			if (closing || peerType == NetworkPeerType.Disconnected) return;
-			if (peerType != NetworkPeerType.Connecting)
-			{
-				closing = true;
-				try { Broadcast("OnDisconnectedFromServer", reason); }
-				finally { closing = false; }
-			}
+			if (peerType == NetworkPeerType.Disconnected) return;
+			if (peerType != NetworkPeerType.Connecting) Later(() => Broadcast("OnDisconnectedFromServer", reason));
 			byte[] bye = Wire.Frame(Msg.Bye, null);
 			foreach (Peer p in peers.Concat(server == null ? new Peer[0] : new[] { server })) { p.Send(bye); p.Close(true); }
 			if (listener != null) { listener.Stop(); MasterServer.UnregisterHost(); }
@@ -308,7 +304,7 @@ namespace UnityEngine
 		{
 			Peer p = m.from;
 			if (m.data == null) { Lost(p); return; }
-			if (m.data.Length == 0) { if (isServer && !closing) peers.Add(p); else p.Close(false); return; }
+			if (m.data.Length == 0) { if (isServer) peers.Add(p); else p.Close(false); return; }
 			if (isServer ? !peers.Contains(p) : p != server) return;
 			BinaryReader r = Wire.Reader(m.data);
 			Msg kind = (Msg)m.data[4];
@@ -567,7 +563,8 @@ namespace UnityEngine
 
 	/// <summary>The host list lives in a folder (env MASTER_SERVER_DIR, default .run/masterserver): one
 	/// file per running server, rewritten every 2 s; files not refreshed for 15 s or whose process is
-	/// gone are dropped. Never connects to ipAddress.</summary>
+	/// gone are dropped; a folder that can't be used answers OnFailedToConnectToMasterServer. Never
+	/// connects to ipAddress.</summary>
 	public static class MasterServer
 	{
 		public static string ipAddress = "";
@@ -598,7 +595,7 @@ namespace UnityEngine
 			if (ev == MasterServerEvent.RegistrationSucceeded)
 			{
 				regType = gameType; regName = gameName; regComment = comment ?? "";
-				Write(true);
+				if (!Write(true)) return;
 			}
 			Network.Later(() => Network.Broadcast("OnMasterServerEvent", ev));
 		}
@@ -621,12 +618,19 @@ namespace UnityEngine
 			{
 				string type = requested;
 				requested = null;
-				hosts = Read(type);
+				try { hosts = Read(type); }
+				catch (Exception e) { Unreachable("read the host list", e); return; }
 				Network.Broadcast("OnMasterServerEvent", MasterServerEvent.HostListReceived);
 			}
 		}
 
-		static void Write(bool force)
+		/// <summary>A folder that can't be used answers as an unreachable master server does.</summary>
+		static void Unreachable(string what, Exception e)
+		{
+			Debug.LogError("MasterServer: can't " + what + ": " + e.Message);
+			Network.Later(() => Network.Broadcast("OnFailedToConnectToMasterServer", NetworkConnectionError.ConnectionFailed));
+		}
+		static bool Write(bool force)
 		{
 			int self = dedicatedServer ? 0 : 1;
 			string[,] fields =
@@ -637,7 +641,7 @@ namespace UnityEngine
 				{ "ip", "127.0.0.1" }, { "port", Network.listenPort.ToString() }, { "pid", Environment.ProcessId.ToString() },
 			};
 			string text = string.Join("\n", Enumerable.Range(0, fields.GetLength(0)).Select(i => fields[i, 0] + "=" + Uri.EscapeDataString(fields[i, 1])));
-			if (!force && text == lastText && (DateTime.UtcNow - lastWrite).TotalSeconds < 2) return;
+			if (!force && text == lastText && (DateTime.UtcNow - lastWrite).TotalSeconds < 2) return true;
 			try
 			{
 				Directory.CreateDirectory(Folder);
@@ -645,13 +649,14 @@ namespace UnityEngine
 				File.WriteAllText(tmp, text);
 				File.Move(tmp, MyFile, true);
 				lastText = text; lastWrite = DateTime.UtcNow;
+				return true;
 			}
-			catch (Exception e) { Debug.LogError("MasterServer: can't write the host list entry: " + e.Message); }
+			catch (Exception e) { regType = null; Unreachable("write the host list entry", e); return false; }
 		}
 		static List<HostData> Read(string gameType)
 		{
 			List<HostData> list = new List<HostData>();
-			if (!Directory.Exists(Folder)) return list;
+			if (!Path.Exists(Folder)) return list;
 			foreach (string f in Directory.GetFiles(Folder, "*.host"))
 			{
 				try

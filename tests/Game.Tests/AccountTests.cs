@@ -69,7 +69,7 @@ public class AccountTests : IDisposable
 
 		StartAtLogin();
 		Assert.Contains("[t0] carol", Play.Screen);
-		Assert.Contains("[t1] ********  [b1] Forgot password?  [x0] Remember password  [b2] Login", Play.Screen);
+		Assert.Contains("[t1] ********  [b1] Forgot password?\n[x0] Remember password\n[b2] Login", Play.Screen);
 	}
 
 	[Fact]
@@ -167,7 +167,7 @@ public class AccountTests : IDisposable
 			Assert.True(log.Has("OpenURL: http://rules.example/"));
 			Play.Do("click bob :  hi alice");
 			Wait("Level: 1");
-			Assert.Contains("Back to chatroom  bob", Play.Screen);
+			Assert.Matches(@"Back to chatroom\s+bob", Play.Screen);
 		}
 	}
 
