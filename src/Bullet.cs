@@ -83,14 +83,14 @@ public class Bullet : MonoBehaviour {
 
 		int actorsLayerValue = LayerMask.NameToLayer( "actors" );
 		// RPCMode.All includes this peer, so the bullet is stopped here by the same bulletHit
-		// handling as everywhere else. The hit collider needs a networkView.
+		// handling as everywhere else. The hit actor's NetPlayer parent holds the networkView.
 		if( other.gameObject.layer == actorsLayerValue )
 		{
 			//sono un attore
 			object[] paramsArray = new object[3];
 			paramsArray[ 0 ] = bulletID;
 			paramsArray[ 1 ] = rigidbody.position;
-			paramsArray[ 2 ] = other.networkView.viewID;
+			paramsArray[ 2 ] = other.transform.parent.networkView.viewID;
 			NetPlayer.myNetPlayer.networkView.RPC( "bulletHit", RPCMode.All, paramsArray );
 		}
 		else

@@ -174,7 +174,7 @@ public class PatrolBehaviour : MonoBehaviour
     //look where enemy is
     float desiredYRot = Utils.computeActorHeading(enemy.actor.transform.position - transform.position);
     // The guard only turns toward the enemy; movement is zeroed below.
-    _actor.rotYTarget.val = desiredYRot;
+    _actor.rotYTarget.val = desiredYRot < 0f ? desiredYRot + 360f : desiredYRot;
 
     //dont go anywhere
     _actor.movDir = Vector3.zero;

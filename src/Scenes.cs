@@ -4,7 +4,8 @@ using UnityEngine;
 /// <summary>
 /// The scenes and prefabs the engine's scene files would hold, built in code in their plainest
 /// form: no art, a blank texture, an empty clip or material where a field needs one.
-/// Settings: UPDATE_URL (the update server, default http://updates.game.local/) and CHAT_PORT
+/// Settings: UPDATE_URL (the update server, default http://127.0.0.1/: the Updater fetches the
+/// .upd files over its own socket on port 80 of that host, past HTTP_PROXY) and CHAT_PORT
 /// (the chat server on 127.0.0.1, default 1234).
 /// </summary>
 public static class Scenes
@@ -89,12 +90,12 @@ public static class Scenes
 		np.vignette = blank;
 		np.colliderCenterOrig = new Vector3(0, 1, 0);
 		np.prefab_guardClasses = new PlayerClass[] {
-			playerClass("Pistol", PlayerWeapon.WeaponType.GUN, 100, 12, 25, false, 1.5f, 0.25f, guardModel),
-			playerClass("Rifle", PlayerWeapon.WeaponType.GUN, 100, 30, 15, true, 2.5f, 0.1f, guardModel),
+			playerClass("Pistol", PlayerWeapon.WeaponType.GUN, 100, 12, 25, false, 1.5f, 0.25f, guardModel, AnimationCurve.Linear(10, 1, 30, 0.5f)),
+			playerClass("Rifle", PlayerWeapon.WeaponType.GUN, 100, 30, 15, true, 2.5f, 0.1f, guardModel, AnimationCurve.Linear(15, 1, 40, 0.5f)),
 		};
 		np.prefab_thiefClasses = new PlayerClass[] {
-			playerClass("Knife", PlayerWeapon.WeaponType.KNIFE, 80, 1, 50, false, 0, 0.5f, thiefModel),
-			playerClass("Revolver", PlayerWeapon.WeaponType.GUN, 80, 6, 35, false, 2, 0.5f, thiefModel),
+			playerClass("Knife", PlayerWeapon.WeaponType.KNIFE, 80, 1, 50, false, 0, 0.5f, thiefModel, AnimationCurve.Linear(0, 1, 2, 1)),
+			playerClass("Revolver", PlayerWeapon.WeaponType.GUN, 80, 6, 35, false, 2, 0.5f, thiefModel, AnimationCurve.Linear(10, 1, 30, 0.4f)),
 		};
 		np.bulletHitEnvironmentPrefab = particles("BulletHitEnvironment");
 		np.bulletHitPlayerPrefab = particles("BulletHitPlayer");
@@ -121,14 +122,16 @@ public static class Scenes
 
 	/// <summary>
 	/// A class with its weapon on one object: the lobby shows the object's name as the weapon's.
+	/// byDistance: the share of the damage by the distance to the victim.
 	/// </summary>
-	static PlayerClass playerClass(string weapon, PlayerWeapon.WeaponType type, float hp, int magazine, float damage, bool autoRepeat, float reloadTime, float minTimeBetweenShots, Transform model)
+	static PlayerClass playerClass(string weapon, PlayerWeapon.WeaponType type, float hp, int magazine, float damage, bool autoRepeat, float reloadTime, float minTimeBetweenShots, Transform model, AnimationCurve byDistance)
 	{
 		GameObject g = Engine.Prefab(() => new GameObject(weapon, typeof(PlayerWeapon), typeof(PlayerClass)));
 		PlayerWeapon w = g.GetComponent<PlayerWeapon>();
 		w.weaponType = type;
 		w.bulletsPerMagazine.val = magazine;
 		w.damage.val = damage;
+		w.damageByDistance = byDistance;
 		w.autoRepeat = autoRepeat;
 		w.reloadTime.val = reloadTime;
 		w.minTimeBetweenShots.val = minTimeBetweenShots;
@@ -194,10 +197,12 @@ public static class Scenes
 				lp.mat_thief_outline = material("thief outline");
 				lp.animController = new RuntimeAnimatorController { name = "character" };
 
-				GameObject vision = obj("vision", g.transform, Vector3.zero, typeof(SphereCollider), typeof(GuardVision));
+				// GuardVision sits beside the Actor it leaves out and hears its child trigger through
+				// the Rigidbody.
+				GameObject vision = obj("vision", g.transform, Vector3.zero, typeof(SphereCollider));
 				vision.layer = LayerMask.NameToLayer("Ignore Raycast");
 				vision.GetComponent<SphereCollider>().isTrigger = true;
-				vision.GetComponent<SphereCollider>().radius = vision.GetComponent<GuardVision>().maxDistance;
+				vision.GetComponent<SphereCollider>().radius = g.AddComponent<GuardVision>().maxDistance;
 				PatrolBehaviour patrol = g.AddComponent<PatrolBehaviour>();
 				patrol.navMeshMask = NavMesh.AllAreas;
 				patrol.enabled = false;
@@ -234,7 +239,7 @@ public static class Scenes
 		UniPatcher.Updater updater = g.GetComponent<UniPatcher.Updater>();
 		updater.versionInfoPrefab = versionInfo;
 		updater.mainSceneName = "_main";
-		updater.root_HTTP_URL = setting("UPDATE_URL", "http://updates.game.local/");
+		updater.root_HTTP_URL = setting("UPDATE_URL", "http://127.0.0.1/");
 		updater.style_downloadList = new GUIStyle();
 		UpdaterUI ui = g.GetComponent<UpdaterUI>();
 		ui.guiSkin = skin;
@@ -386,15 +391,16 @@ public static class Scenes
 	}
 
 	/// <summary>
-	/// The playable level: a 100x100 floor, guards spawning in the north, thieves in the south
-	/// with their exit in the south-east corner, three objectives, a slowdown zone in the west,
-	/// a door only guards bump into, and the match UI.
+	/// The playable level: a 100x100 room within walls (the floor reaches past them, for the
+	/// pointer), guards spawning in the north, thieves in the south with their exit in the
+	/// south-east corner, three objectives under lamps, a slowdown zone in the west, a door in
+	/// the east only guards bump into, and the match UI.
 	/// </summary>
 	static void levelScene()
 	{
 		GameObject floor = obj("floor", null, new Vector3(0, -0.5f, 0), typeof(MeshRenderer), typeof(BoxCollider));
 		floor.layer = floorLayer;
-		floor.GetComponent<BoxCollider>().size = new Vector3(100, 1, 100);
+		floor.GetComponent<BoxCollider>().size = new Vector3(110, 1, 110);
 
 		for (int i = 0; i < 10; i++) {
 			SpawnPoint guard = obj("spawn guard " + i, null, new Vector3(-9 + 2 * i, 0, 40), typeof(SpawnPoint)).GetComponent<SpawnPoint>();
@@ -405,14 +411,23 @@ public static class Scenes
 			thief.index = i;
 		}
 
+		// The warehouse walls around the 100x100 room.
+		foreach (Vector3 p in new Vector3[] { new Vector3(0, 1, 50.5f), new Vector3(0, 1, -50.5f), new Vector3(50.5f, 1, 0), new Vector3(-50.5f, 1, 0) }) {
+			obj("wall", null, p, typeof(BoxCollider)).GetComponent<BoxCollider>().size = p.x == 0 ? new Vector3(102, 2, 1) : new Vector3(1, 2, 102);
+		}
+
 		new GameObject("InteractiveObjectManager", typeof(InteractiveObjectManager));
 		objective("painting", new Vector3(-35, 1, 25));
 		objective("jewels", new Vector3(35, 1, 25));
 		objective("gold bars", new Vector3(0, 1, 10));
+		// A lamp over each objective: thieves in its light can be spotted by the guard bot.
+		foreach (Vector3 p in new Vector3[] { new Vector3(-35, 1, 25), new Vector3(35, 1, 25), new Vector3(0, 1, 10) }) {
+			trigger("lamp", p, new Vector3(10, 4, 10), typeof(Light), typeof(LightArea)).GetComponent<Light>().range = 7;
+		}
 
 		trigger("thief exit", new Vector3(45, 1, -45), new Vector3(6, 4, 6), typeof(ThiefExitPoint));
 		trigger("slowdown zone", new Vector3(-25, 1, -10), new Vector3(10, 4, 10), typeof(ThiefSlowdownTrigger));
-		GameObject door = obj("guard only door", null, new Vector3(0, 1, -25), typeof(BoxCollider), typeof(GuardOnlyCollider));
+		GameObject door = obj("guard only door", null, new Vector3(40, 1, 0), typeof(BoxCollider), typeof(GuardOnlyCollider));
 		door.GetComponent<BoxCollider>().size = new Vector3(6, 2, 1);
 
 		foreach (Vector3 p in new Vector3[] { new Vector3(-35, 0, 35), new Vector3(35, 0, 35), new Vector3(-35, 0, -15), new Vector3(35, 0, -15), new Vector3(0, 0, 20) }) {

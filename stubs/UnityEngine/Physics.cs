@@ -49,7 +49,8 @@ namespace UnityEngine
 		public bool isTrigger;
 		public bool enabled = true;
 		/// <summary>The world-space box of the shape (its center and size through the transform).</summary>
-		public Bounds bounds { get { return WorldBox(LocalCenter, LocalSize); } }
+		public Bounds bounds { get { return WorldBounds; } }
+		internal virtual Bounds WorldBounds { get { return WorldBox(LocalCenter, LocalSize); } }
 		/// <summary>The nearest Rigidbody on this object or a parent.</summary>
 		public Rigidbody attachedRigidbody
 		{
@@ -88,12 +89,33 @@ namespace UnityEngine
 		{
 			get { Vector3 s = Vector3.one * (2 * radius); s[direction] = Math.Max(height, 2 * radius); return s; }
 		}
+		/// <summary>The box around the capsule itself: turning about its axis does not change it.</summary>
+		internal override Bounds WorldBounds
+		{
+			get
+			{
+				Vector3 scale = transform.lossyScale, axis = Vector3.zero;
+				axis[direction] = 1;
+				float r = radius * Math.Max(Math.Abs(scale[(direction + 1) % 3]), Math.Abs(scale[(direction + 2) % 3]));
+				Vector3 half = transform.rotation * axis * Math.Max(0, height * Math.Abs(scale[direction]) / 2 - r);
+				return new Bounds(transform.TransformPoint(center), new Vector3(Math.Abs(half.x) + r, Math.Abs(half.y) + r, Math.Abs(half.z) + r) * 2);
+			}
+		}
 	}
 	public class SphereCollider : Collider
 	{
 		public Vector3 center; public float radius = 0.5f;
 		internal override Vector3 LocalCenter { get { return center; } }
 		internal override Vector3 LocalSize { get { return Vector3.one * (2 * radius); } }
+		/// <summary>The box around the sphere itself, whichever way it turns.</summary>
+		internal override Bounds WorldBounds
+		{
+			get
+			{
+				Vector3 s = transform.lossyScale;
+				return new Bounds(transform.TransformPoint(center), Vector3.one * (2 * radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)))));
+			}
+		}
 	}
 
 	public struct Bounds
