@@ -13,7 +13,6 @@ namespace UnityEngine
 		public Texture mainTexture;
 		public Material() { }
 		public Material(Material source) { if (source != null) { color = source.color; mainTexture = source.mainTexture; name = source.name; } }
-		public void SetColor(string prop, Color c) { color = c; }
 		public void SetFloat(string prop, float v) { }
 	}
 	public class AudioClip : Object { public float length; }
@@ -49,9 +48,6 @@ namespace UnityEngine
 		internal Vector3[] points = new Vector3[2];
 		public bool useWorldSpace = true;
 		public void SetPosition(int i, Vector3 p) { if (i >= points.Length) Array.Resize(ref points, i + 1); points[i] = p; }
-		public void SetVertexCount(int n) { Array.Resize(ref points, n); }
-		public void SetWidth(float start, float end) { }
-		public void SetColors(Color start, Color end) { }
 	}
 	public class ParticleSystem : Component
 	{
@@ -77,8 +73,6 @@ namespace UnityEngine
 		public bool GetBool(string n) { object v; return parameters.TryGetValue(n, out v) && (bool)v; }
 		public void SetFloat(string n, float v) { parameters[n] = v; }
 		public float GetFloat(string n) { object v; return parameters.TryGetValue(n, out v) ? (float)v : 0; }
-		public void SetInteger(string n, int v) { parameters[n] = v; }
-		public void SetTrigger(string n) { parameters[n] = true; }
 		public void SetLayerWeight(int layer, float w) { layerWeights[layer] = w; }
 		public float GetLayerWeight(int layer) { float w; return layerWeights.TryGetValue(layer, out w) ? w : (layer == 0 ? 1 : 0); }
 	}
@@ -117,7 +111,5 @@ namespace UnityEngine
 		public static Color color;
 		public static void DrawRay(Vector3 from, Vector3 dir) { }
 		public static void DrawLine(Vector3 a, Vector3 b) { }
-		public static void DrawWireSphere(Vector3 c, float r) { }
-		public static void DrawSphere(Vector3 c, float r) { }
 	}
 }

@@ -247,7 +247,7 @@ namespace UnityEngine
 			foreach (MonoBehaviour b in Running())
 				foreach (MonoBehaviour.Invocation i in b.invokes.Where(i => i.at <= Time.time).ToList())
 				{
-					if (i.repeat >= 0) i.at += Math.Max(i.repeat, 0.0001f); else b.invokes.Remove(i);
+					b.invokes.Remove(i);
 					if (b.isActiveAndEnabled) b.Message(i.method, null);
 				}
 			foreach (MonoBehaviour b in objects.Where(g => g.live).SelectMany(g => g.components).OfType<MonoBehaviour>().ToList())

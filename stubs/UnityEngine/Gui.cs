@@ -15,8 +15,6 @@ namespace UnityEngine
 	{
 		public Texture2D(int w, int h) { width = w; height = h; }
 		public Texture2D() { }
-		public void SetPixel(int x, int y, Color c) { }
-		public void Apply() { }
 	}
 	public class Font : Object { }
 	public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
@@ -59,9 +57,6 @@ namespace UnityEngine
 		public GUIStyle(GUIStyle other) { if (other != null) { name = other.name; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap; normal = other.normal; } }
 		public static GUIStyle none { get { return new GUIStyle(); } }
 		public static implicit operator GUIStyle(string name) { return GUI.skin.GetStyle(name); }
-		/// <summary>A character cell is 8x16 pixels.</summary>
-		public Vector2 CalcSize(GUIContent c) { return new Vector2(8 * (c.text ?? "").Length + padding.horizontal, 16 + padding.vertical); }
-		public float CalcHeight(GUIContent c, float width) { return 16 * Math.Max(1, (int)Math.Ceiling(8 * (c.text ?? "").Length / Math.Max(width, 8))); }
 	}
 
 	public class GUISkin : Object
@@ -99,9 +94,6 @@ namespace UnityEngine
 		public char character;
 		public Vector2 mousePosition;
 		public int button;
-		public bool shift, control, alt;
-		public bool isKey { get { return type == EventType.KeyDown || type == EventType.KeyUp; } }
-		public bool isMouse { get { return type == EventType.MouseDown || type == EventType.MouseUp; } }
 		public void Use() { type = EventType.Used; }
 	}
 
@@ -129,7 +121,6 @@ namespace UnityEngine
 	public static class GUILayoutUtility
 	{
 		public static Rect GetLastRect() { return GUI.lastRect; }
-		public static Rect GetRect(float w, float h) { return new Rect(0, 0, w, h); }
 	}
 
 	public static class GUI
@@ -319,9 +310,6 @@ namespace UnityEngine
 		public static GUILayoutOption Width(float w) { return O("Width", w); }
 		public static GUILayoutOption Height(float h) { return O("Height", h); }
 		public static GUILayoutOption MinWidth(float w) { return O("MinWidth", w); }
-		public static GUILayoutOption MaxWidth(float w) { return O("MaxWidth", w); }
-		public static GUILayoutOption MinHeight(float h) { return O("MinHeight", h); }
-		public static GUILayoutOption MaxHeight(float h) { return O("MaxHeight", h); }
 		public static GUILayoutOption ExpandWidth(bool e) { return O("ExpandWidth", e ? 1 : 0); }
 		public static GUILayoutOption ExpandHeight(bool e) { return O("ExpandHeight", e ? 1 : 0); }
 

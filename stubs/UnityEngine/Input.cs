@@ -48,8 +48,6 @@ namespace UnityEngine
 		public static bool GetKeyUp(KeyCode k) { return ups.Contains(k); }
 		public static bool GetMouseButton(int b) { return GetKey(KeyCode.Mouse0 + b); }
 		public static bool GetMouseButtonDown(int b) { return GetKeyDown(KeyCode.Mouse0 + b); }
-		public static bool GetMouseButtonUp(int b) { return GetKeyUp(KeyCode.Mouse0 + b); }
-		public static bool anyKeyDown { get { return down.Count > 0; } }
 		/// <summary>Horizontal and Vertical from WASD and the arrows: -1, 0 or 1.</summary>
 		public static float GetAxis(string axis)
 		{
@@ -57,7 +55,6 @@ namespace UnityEngine
 			if (axis == "Vertical") return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1 : 0) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1 : 0);
 			return 0;
 		}
-		public static float GetAxisRaw(string axis) { return GetAxis(axis); }
 	}
 
 	public static class Terminal

@@ -36,7 +36,6 @@ namespace UnityEngine
 		public string ipAddress { get { return "127.0.0.1"; } }
 		public int port { get { return id == 0 ? Network.listenPort : 0; } }
 		public string guid { get { return id.ToString(); } }
-		public string externalIP { get { return ipAddress; } }
 		public static bool operator ==(NetworkPlayer a, NetworkPlayer b) { return a.id == b.id; }
 		public static bool operator !=(NetworkPlayer a, NetworkPlayer b) { return a.id != b.id; }
 		public override bool Equals(object o) { return o is NetworkPlayer && ((NetworkPlayer)o).id == id; }
@@ -103,7 +102,6 @@ namespace UnityEngine
 		public NetworkPlayer owner { get { return viewID.owner; } }
 		public void RPC(string name, RPCMode mode, params object[] args) { Network.SendRpc(this, name, (int)mode, -1, args); }
 		public void RPC(string name, NetworkPlayer target, params object[] args) { Network.SendRpc(this, name, Network.Targeted, target.id, args); }
-		public void SetScope(NetworkPlayer player, bool relevancy) { }
 	}
 
 	public static class Network

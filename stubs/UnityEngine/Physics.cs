@@ -39,8 +39,6 @@ namespace UnityEngine
 				default: pendingVelocity += f; break;
 			}
 		}
-		public void MovePosition(Vector3 p) { position = p; }
-		public void MoveRotation(Quaternion r) { rotation = r; }
 		internal bool Frozen(RigidbodyConstraints c) { return (constraints & c) != 0; }
 	}
 
@@ -126,14 +124,12 @@ namespace UnityEngine
 		public Vector3 min { get { return center - extents; } }
 		public Vector3 max { get { return center + extents; } }
 		public bool Contains(Vector3 p) { return p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z; }
-		public bool Intersects(Bounds b) { return min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z; }
 	}
 
 	public struct Ray
 	{
 		public Vector3 origin, direction;
 		public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-		public Vector3 GetPoint(float d) { return origin + direction * d; }
 	}
 
 	public struct RaycastHit
@@ -158,9 +154,7 @@ namespace UnityEngine
 			if (i < 0) { names.Add(name); i = names.Count - 1; }
 			return i;
 		}
-		public static string LayerToName(int layer) { return layer < names.Count ? names[layer] : ""; }
 		/// <summary>The mask with the bit of each named layer.</summary>
-		public static int GetMask(params string[] layerNames) { return layerNames.Aggregate(0, (m, n) => m | 1 << NameToLayer(n)); }
 	}
 
 	public static class Physics
@@ -255,7 +249,6 @@ namespace UnityEngine
 			if (ReferenceEquals(a, null) || ReferenceEquals(b, null)) return;
 			if (ignore) ignored.Add(new Pair(a, b)); else ignored.Remove(new Pair(a, b));
 		}
-		public static bool GetIgnoreCollision(Collider a, Collider b) { return ignored.Contains(new Pair(a, b)); }
 
 		// ---- the fixed step ----
 		internal static void Step()
@@ -353,7 +346,6 @@ namespace UnityEngine
 	{
 		public Vector3[] corners = new Vector3[0];
 		public NavMeshPathStatus status = NavMeshPathStatus.PathInvalid;
-		public void ClearCorners() { corners = new Vector3[0]; }
 	}
 	public struct NavMeshHit { public Vector3 position; public bool hit; public float distance; }
 	/// <summary>No baked mesh: every point is on it and every path is the straight line.</summary>

@@ -13,7 +13,6 @@ namespace UnityEngine
 		public static float deltaTime { get; internal set; }
 		public static float fixedDeltaTime = 0.02f;
 		public static int frameCount { get; internal set; }
-		public static float timeScale = 1;
 		public static float realtimeSinceStartup { get { return Engine.RealTime; } }
 	}
 
@@ -27,7 +26,6 @@ namespace UnityEngine
 		public static string absoluteURL { get { return ""; } }
 		public static string srcValue { get { return ""; } }
 		public static int targetFrameRate = -1;
-		public static bool runInBackground = true;
 		public static string loadedLevelName { get; internal set; } = "";
 		public static int loadedLevel { get; internal set; } = -1;
 		/// <summary>The setting GAME_DATA_PATH, else Game_Data beside the executable.</summary>
@@ -105,11 +103,7 @@ namespace UnityEngine
 		}
 		/// <summary>Forgets what was read, so the file is read again (tests change the setting).</summary>
 		public static void Reload() { values = null; }
-		public static bool HasKey(string key) { return Values.ContainsKey(key); }
-		public static void DeleteKey(string key) { Values.Remove(key); Save(); }
-		public static void DeleteAll() { Values.Clear(); Save(); }
 		public static void SetString(string key, string value) { Set(key, value); }
-		public static void SetInt(string key, int value) { Set(key, value.ToString(System.Globalization.CultureInfo.InvariantCulture)); }
 		public static void SetFloat(string key, float value) { Set(key, value.ToString("R", System.Globalization.CultureInfo.InvariantCulture)); }
 		public static string GetString(string key) { return GetString(key, ""); }
 		public static string GetString(string key, string def) { string v; return Values.TryGetValue(key, out v) ? v : def; }
@@ -133,8 +127,6 @@ namespace UnityEngine
 		public static bool supportsImageEffects { get { return true; } }
 		public static bool supportsRenderTextures { get { return true; } }
 		public static bool supportsShadows { get { return true; } }
-		public static string operatingSystem { get { return Environment.OSVersion.ToString(); } }
-		public static string deviceUniqueIdentifier { get { return Environment.MachineName; } }
 	}
 
 	public static class QualitySettings { public static int vSyncCount = 1; }
@@ -143,7 +135,6 @@ namespace UnityEngine
 	{
 		internal static readonly Dictionary<string, float> globals = new Dictionary<string, float>();
 		public static void SetGlobalFloat(string name, float value) { globals[name] = value; }
-		public static float GetGlobalFloat(string name) { float f; return globals.TryGetValue(name, out f) ? f : 0; }
 		public static Shader Find(string name) { return new Shader { name = name }; }
 	}
 }
