@@ -300,7 +300,7 @@ public class MatchTests
 			Assert.Equal(Vector3.zero, Me.actor.movDir);
 			Assert.InRange(Me.actor.rotYTarget.val, 160, 190);
 			// A few steps east, out of the light but still in view, it is no enemy.
-			thief.Send("hold D 0.7");
+			thief.Send("hold D 1");
 			PeerProcess.Live(() => Play.Screen.Contains("Near: " + thief.Name) && !Play.Screen.Contains("Enemy: " + thief.Name), 4, () => Play.Screen);
 			Assert.Equal(0, Other.actor.inLight);
 		}
