@@ -78,7 +78,7 @@ static class Chat
             Console.WriteLine("Chat: " + c.Name + " joined from " + (f.Length > 3 ? f[3] : "?"));
             Send(c, "sys|welcome|" + Stats());
             string motd = Path.Combine(DataDir, "motd.txt");
-            if (!File.Exists(motd)) File.WriteAllText(motd, "Welcome to the Of Guards And Thieves chat! Visit the community|http://www.studio.example/community\n");
+            if (!File.Exists(motd)) File.WriteAllText(motd, "Welcome to the chat! Visit the community|http://www.studio.example/community\n");
             string m = File.ReadAllLines(motd).FirstOrDefault() ?? string.Empty;
             int bar = m.LastIndexOf('|');
             Send(c, "sys|motd|" + (bar < 0 ? m + "|" : m.Substring(0, bar).Replace("|", "/") + m.Substring(bar)));

@@ -12,7 +12,7 @@ using System.Xml.Linq;
 static class Web
 {
     public static string DataDir;
-    public const string DefaultNews = "Welcome to Of Guards And Thieves!\n\nGuards protect the treasure, thieves try to steal it and escape. Have fun!";
+    public const string DefaultNews = "Welcome!\n\nGuards protect the treasure, thieves try to steal it and escape. Have fun!";
 
     public static HttpResponse Handle(HttpRequest req)
     {

@@ -439,8 +439,9 @@ public class MatchTests
 				thief.Send("key E");
 				PeerProcess.Live(() => !gold.enabled && np.stolenObjects.Count == 1, 5, () => "not stolen in round " + round + " at " + Pos(np));
 				if (round == 0) {
-					// From the east, out of the thief's way back to the gold.
-					WalkTo(Me, Pos(np) + new Vector3(4, 0, 0));
+					// From the north: the thief's way back from any spawn point in the south (north,
+					// then east or west) ends south of it.
+					WalkTo(Me, Pos(np) + new Vector3(0, 0, 4));
 					for (int i = 0; i < 4; i++) Shoot(Pos(np));
 					Assert.Equal(0f, np.hp);
 				} else {
