@@ -439,9 +439,7 @@ public class MatchTests
 				thief.Send("key E");
 				PeerProcess.Live(() => !gold.enabled && np.stolenObjects.Count == 1, 5, () => "not stolen in round " + round + " at " + Pos(np));
 				if (round == 0) {
-					// From the north: the thief's way back from any spawn point in the south (north,
-					// then east or west) ends south of it.
-					WalkTo(Me, Pos(np) + new Vector3(0, 0, 4));
+					WalkTo(Me, Pos(np) + new Vector3(4, 0, 0));
 					for (int i = 0; i < 4; i++) Shoot(Pos(np));
 					Assert.Equal(0f, np.hp);
 				} else {
@@ -453,6 +451,9 @@ public class MatchTests
 				PeerProcess.LiveUntil(np.profile.username + " loses all stolen objects", 2);
 				if (round == 0) {
 					thief.Until("+\n0");
+					// Far north, off the thief's way back from any spawn point in the south (north,
+					// a few units past the gold, back south, then east or west).
+					WalkTo(Me, Pos(Me) + new Vector3(0, 0, 15));
 					thief.Until("+\n80", 15);
 				}
 			}
