@@ -26,7 +26,8 @@ sealed class PeerProcess : IDisposable
 		psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Game.dll"));
 		foreach (string a in args) psi.ArgumentList.Add(a);
 		psi.Environment["GAME_PREFS_FILE"] = Path.Combine(Play.Dir, name + ".prefs");
-		psi.Environment["GAME_DATA_PATH"] = Path.Combine(Play.Dir, name + "-data");
+		// The launcher updates the folder above the data folder: the peer's own, not the tests' folder.
+		psi.Environment["GAME_DATA_PATH"] = Path.Combine(Play.Dir, name, "Game_Data");
 		psi.Environment["MASTER_SERVER_DIR"] = Path.Combine(Play.Dir, "masterserver");
 		p = Process.Start(psi);
 		p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
