@@ -71,10 +71,9 @@ public class KongregateAPI : MonoBehaviour {
 		Debug.Log("sending stats");
 		Application.ExternalCall("kongregate.stats.submit", "Rating", prof.rating);
 		Application.ExternalCall("kongregate.stats.submit", "VictoryRatio", Mathf.RoundToInt((float)prof.nWins / (float)prof.nPlays * 100f));
-		// Per-team play counts are not checked, so a player with no guard games divides by zero
-		// here.
-		Application.ExternalCall("kongregate.stats.submit", "GuardVictoryRatio", Mathf.RoundToInt((float)prof.nWins_guard / (float)prof.nPlays_guard * 100f));
-		Application.ExternalCall("kongregate.stats.submit", "ThiefVictoryRatio", Mathf.RoundToInt((float)prof.nWins_thief / (float)prof.nPlays_thief * 100f));
+		// A team with no games played submits 0.
+		Application.ExternalCall("kongregate.stats.submit", "GuardVictoryRatio", prof.nPlays_guard == 0 ? 0 : Mathf.RoundToInt((float)prof.nWins_guard / (float)prof.nPlays_guard * 100f));
+		Application.ExternalCall("kongregate.stats.submit", "ThiefVictoryRatio", prof.nPlays_thief == 0 ? 0 : Mathf.RoundToInt((float)prof.nWins_thief / (float)prof.nPlays_thief * 100f));
 	}
 	
 	public void ShowInviteFriends() {
@@ -112,9 +111,9 @@ public class KongregateAPI : MonoBehaviour {
 		for(int i = 0; i < pairs.Length; i++) {
 			string[] keyValue = pairs[i].Split(new char[]{'='});
 			string key = WWW.UnEscapeURL(keyValue[0]);
-			// A pair without "=" throws here, and a repeated key throws in Add.
-			string value = WWW.UnEscapeURL(keyValue[1]);
-			result.Add(key, value);
+			// A pair without "=" has an empty value, and a repeated key keeps its last value.
+			string value = keyValue.Length > 1 ? WWW.UnEscapeURL(keyValue[1]) : string.Empty;
+			result[key] = value;
 		}
 		return result;
 	}

@@ -28,6 +28,7 @@ public class LoginState : MonoBehaviour
 	private void OnDisable()
 	{
 		StopAllCoroutines();
+		loginInProgress = false;
 	}	
 	
 	

@@ -28,7 +28,7 @@ public class Firewall {
         p.CreateNoWindow = true;
         p.WindowStyle = ProcessWindowStyle.Hidden;
 
-        Process iprocess = Process.Start(p);
+        using Process iprocess = Process.Start(p);
         iprocess.WaitForExit(10000);
 
         // Only exit code 0 counts as present. Any other code is cached as absent until the next
@@ -54,7 +54,7 @@ public class Firewall {
         p.CreateNoWindow = true;
         p.WindowStyle = ProcessWindowStyle.Hidden;
 
-        Process iprocess = Process.Start(p);
+        using Process iprocess = Process.Start(p);
         iprocess.WaitForExit(10000);
         Debug.Log("exit code: " + iprocess.ExitCode);
         _rulePresent = -1;
@@ -74,7 +74,7 @@ public class Firewall {
         p.CreateNoWindow = true;
         p.WindowStyle = ProcessWindowStyle.Hidden;
 
-        Process iprocess = Process.Start(p);
+        using Process iprocess = Process.Start(p);
         iprocess.WaitForExit(10000);
         Debug.Log("exit code: " + iprocess.ExitCode);
         if (iprocess.ExitCode != 0) {

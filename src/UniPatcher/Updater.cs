@@ -154,20 +154,20 @@ public class Updater : MonoBehaviour {
 		_progressDetails = string.Empty;
 		
 		StringBuilder sb = new StringBuilder();
-		// this will decompress a GZIP'ed array of bytes into a string
+		// this will decompress a GZIP'ed array of bytes into a string (UTF-8)
 		MemoryStream ms = new MemoryStream(filelistWWW.bytes);
+		Decoder utf8 = Encoding.UTF8.GetDecoder();
 		using (GZipInputStream gzipStream = new GZipInputStream(ms))
 		{
 		    byte[] buffer = new byte[1024];
+		    char[] chars = new char[1024];
 		    while (true)
 		    {
 				int read = gzipStream.Read(buffer, 0, buffer.Length);
 		        if (read <= 0)
 		            break;
 				
-				for (int i = 0; i < read; ++i) {
-					sb.Append((char)buffer[i]);
-				}
+				sb.Append(chars, 0, utf8.GetChars(buffer, 0, read, chars, 0));
 		    }
 		}
 		remoteFilelistData = sb.ToString();
@@ -305,6 +305,10 @@ public class Updater : MonoBehaviour {
 		currentOpIndex = 0;
 		foreach (DownloadInfo di in downloadList) {
 			string shortName = di.filename.Substring(di.filename.LastIndexOf('/') + 1);
+			if (!Path.GetFullPath(saveDir + di.filename).StartsWith(Path.GetFullPath(saveDir + "/"))) {
+				setCriticalError("Invalid file name: " + di.filename);
+				yield break;
+			}
 			
 			_progressAction = "Downloading 0%";
 			_progressDetails = shortName;
@@ -318,7 +322,7 @@ public class Updater : MonoBehaviour {
 			string uri = host.Substring(firstSlashPos);
 			host = host.Substring(0, firstSlashPos);
 			// Create new TCP connection
-			Socket clientSock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+			using Socket clientSock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
 			clientSock.Connect(host, 80); // always http://
 			NetworkStream networkStream = new NetworkStream(clientSock);
 			
@@ -363,14 +367,18 @@ public class Updater : MonoBehaviour {
 			string dir = localFilename;
 			dir = dir.Substring(0, dir.LastIndexOf('/'));
 			if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-			FileStream fileStream = new FileStream(localFilename, FileMode.OpenOrCreate);
+			using FileStream fileStream = new FileStream(localFilename, FileMode.Create);
 			
-			// read as soon as packets are received, otherwise wait for them
+			// read as soon as packets are received (or the server closes), otherwise wait for them
 			byte[] buffer = new byte[4096];
 			int receivedBytes = 0;
 			while (receivedBytes < contentLength) {
-				if (networkStream.DataAvailable) {
+				if (networkStream.DataAvailable || clientSock.Poll(0, SelectMode.SelectRead)) {
 					int readBytes = networkStream.Read(buffer, 0, buffer.Length);
+					if (readBytes == 0) {
+						setCriticalError("Downloaded file is corrupted: " + di.filename);
+						yield break;
+					}
 					receivedBytes += readBytes;
 					// write bytes to file
 					fileStream.Write(buffer, 0, readBytes);
@@ -404,9 +412,11 @@ public class Updater : MonoBehaviour {
 			}
 			if (di.compressedHash != _computeFileHash(localFilename)) {
 				Debug.LogError("Downloaded a corrupted file " + uri + " HASH DIFFER");
+				
+				setCriticalError("Downloaded file is corrupted: " + di.filename);
+				yield break;
 			}
 			
-			// well, file downloaded even if we experience wrong hash
             currentOpIndex += 1;
 		}
 		

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using UnityEngine;
@@ -62,6 +64,11 @@ public class AccountTests : IDisposable
 		Play.Do("type 0 carol");
 		Assert.Contains("[b2-] Login", Play.Screen);
 		Play.Do("type 1 pw-carol");
+		// To the register screen while the login is on its way, and back: the button is free again.
+		Play.Do("click Login");
+		Play.Do("click Create new account");
+		Play.Do("click Back to login");
+		Assert.Contains("[b2] Login\n", Play.Screen);
 		Play.Do("toggle 0");
 		Play.Do("click Login");
 		Wait("carol - Level 1 - Rating 1500");
@@ -280,8 +287,8 @@ public class AccountTests : IDisposable
 		finally { ServersFixture.Start(); }
 	}
 
-	/// <summary>Port 80 serves another file than the list names: one of another size is refused,
-	/// one of the same size with another hash is only logged.</summary>
+	/// <summary>Port 80 serves another file than the list names, of another size or of the same
+	/// size with another hash, or closes before the whole file: each is refused.</summary>
 	[Fact]
 	public void LauncherRefusesACorruptedDownload()
 	{
@@ -295,9 +302,28 @@ public class AccountTests : IDisposable
 		Write(other, "updates/Game_Data/level.dat", "level two");
 		using (Log log = new Log())
 		{
-			Launcher(other, "Restart game");
+			Launcher(other, "Quit");
 			Assert.True(log.Has("HASH DIFFER"));
 		}
+		Assert.Contains("Downloaded file is corrupted: /Game_Data/level.dat", Play.Screen);
+		Assert.Equal("old level", File.ReadAllText(local));
+
+		TcpListener port80 = new TcpListener(IPAddress.Loopback, 80);
+		port80.Start();
+		Task.Run(() =>
+		{
+			using (Socket s = port80.AcceptSocket())
+			{
+				s.ReceiveTimeout = 30000;
+				s.Receive(new byte[4096]);
+				s.Send(Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 1000\r\n\r\nlevel"));
+				s.Shutdown(SocketShutdown.Send);
+				while (s.Receive(new byte[4096]) > 0) { }
+			}
+		});
+		try { Play.Start(); Wait("Quit"); }
+		finally { port80.Stop(); }
+		Assert.Contains("Downloaded file is corrupted: /Game_Data/level.dat", Play.Screen);
 	}
 
 	[Fact]
