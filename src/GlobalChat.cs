@@ -146,6 +146,9 @@ public class GlobalChat : MonoBehaviour {
 		// address.
 		IPEndPoint ipep = new IPEndPoint(IPAddress.Parse(ip), port);
 
+		if(_clientSocket!=null){
+			_clientSocket.Close();
+		}
 		_clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 		_clientSocket.BeginConnect(ipep, new AsyncCallback(connectCallback),null);
 
@@ -175,11 +178,13 @@ public class GlobalChat : MonoBehaviour {
 		string msg = string.Format("/login|{0}|{1}|{2}|{3}", _userProfile.username, _userProfile.session_token, GameState.instance.myCountry, _userProfile.uid);
 		
 		_sendMsg(msg);
+		// The one receive loop: each receive arms the next.
+		askForData();
 	}
 
 	void _sendMsg(string msg){
-		// Blank messages are dropped and never reach the socket.
-		if(msg.Trim()==string.Empty){
+		// Blank messages, and any while not connected, are dropped and never reach the socket.
+		if(msg.Trim()==string.Empty || _clientSocket==null || !_clientSocket.Connected){
 			return;
 		}
 
@@ -191,10 +196,11 @@ public class GlobalChat : MonoBehaviour {
 	}
 	
 	private void _onSend(IAsyncResult result){
-		_clientSocket.EndSend(result);
-		// A receive is started after every send, which is also what first arms receiving after
-		// login.
-		askForData();
+		try{
+			_clientSocket.EndSend(result);
+		}catch(Exception e){
+			Debug.Log(e);
+		}
 	}
 
 	void askForData(){
@@ -208,7 +214,14 @@ public class GlobalChat : MonoBehaviour {
 	        StateObject state = (StateObject) asyncReceive.AsyncState;
 	 
 	    // Read data from the remote device.
-	        int bytesRead = _clientSocket.EndReceive(asyncReceive);
+	        int bytesRead;
+	        try{
+	        	bytesRead = _clientSocket.EndReceive(asyncReceive);
+	        }catch(Exception e){
+	        	// Closed here or reset by the server: the connect loop starts again.
+	        	Debug.Log(e);
+	        	return;
+	        }
 	 
     	    // Zero bytes means the server closed its side; no further receive is started.
     	    if(bytesRead == 0){
@@ -238,7 +251,8 @@ public class GlobalChat : MonoBehaviour {
 
 			string[] lines = receivedLines.Split('\n');
 
-			foreach(string line in lines){
+			// The lists are drawn on the main thread while this runs on a pool thread.
+			lock(_chatMessages) lock(_friendList) foreach(string line in lines){
 				string lineT = line.Trim();
 				
 				if(lineT == string.Empty){
@@ -430,7 +444,7 @@ public class GlobalChat : MonoBehaviour {
 
 		userListScroll  = GUILayout.BeginScrollView(userListScroll, "chat textArea");
 		
-		foreach(ChatUser cu in _friendList){
+		lock(_friendList) foreach(ChatUser cu in _friendList){
 			GUILayout.Label(string.Format("{0} {1} {2}",cu.uid, cu.confirmed, cu.state), "ChatUserList");
 		}
 		GUILayout.EndScrollView();
@@ -483,14 +497,14 @@ public class GlobalChat : MonoBehaviour {
 
 		// Removes at most one message per GUI pass, so the list shrinks back to 150 gradually, not
 		// at once.
-		if(_chatMessages.Count>150){
+		lock(_chatMessages) if(_chatMessages.Count>150){
 			_chatMessages.RemoveAt(0);
 		}
 
 		_globalChatScroll  = GUILayout.BeginScrollView(_globalChatScroll, "chat textArea");
 
 		GUILayout.FlexibleSpace();
-		foreach(ChatMsg chatMsg in _chatMessages){
+		lock(_chatMessages) foreach(ChatMsg chatMsg in _chatMessages){
 			if(chatMsg.gc.tooltip==string.Empty){
 				GUILayout.Label(chatMsg.gc, "chat text");
 			}else{

@@ -34,7 +34,7 @@ class GatewayRetriever
 
     Debug.Log("CMDLINE: " + psi.FileName + " " + psi.Arguments);
 
-    Process p = System.Diagnostics.Process.Start(psi);
+    using Process p = System.Diagnostics.Process.Start(psi);
     string res = p.StandardOutput.ReadToEnd(); //The output result
     Debug.Log(res);
 
@@ -210,7 +210,7 @@ public class UPnP
 
     try
     {
-      Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+      using Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
       IPEndPoint ip = new IPEndPoint(IPAddress.Parse(firewallIP), 1900);
       // 1.5 s receive timeout; a timeout lands in the empty catch and yields an empty result.
       s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 1500);
@@ -258,7 +258,9 @@ public class UPnP
       //get device desc xml...all kinds of info((Client profile) important..but we just need ralated services
       string deviceDescXml = wc.DownloadString(url);
 
-      // Parsing sets urlBase and routerName; an exception here means an empty string is returned.
+      // Parsing sets urlBase (the location's host when the description has none) and routerName;
+      // an exception here means an empty string is returned.
+      this.urlBase = new Uri(url.Trim()).GetLeftPart(UriPartial.Authority);
       this._parseDescXML(deviceDescXml);
       return deviceDescXml;
 
@@ -384,8 +386,9 @@ public class UPnP
     {
       if(childNode.Name != "root") continue;
       XmlNode node = findChildByName(childNode, "URLBase");
-      // Requires a URLBase element under root; without one this throws.
-      this.urlBase = node.FirstChild.InnerText;
+      // URLBase is optional: without one the location's urlBase stays.
+      if(node != null)
+        this.urlBase = node.FirstChild.InnerText;
       return;
     }
     throw new Exception("Cant't find URLBase node");

@@ -75,6 +75,15 @@ public class ServerListState : MonoBehaviour
             MasterServer.ClearHostList();
         }
     }
+    void OnMasterServerEvent(MasterServerEvent ev)
+    {
+        // An empty host list never reaches Update: the servers that went away are dropped here.
+        if (ev == MasterServerEvent.HostListReceived && MasterServer.PollHostList().Length == 0)
+        {
+            serverList.startUpdate();
+            serverList.endUpdate();
+        }
+    }
     void OnGUI()
     {
         GUI.skin = guiSkin;
@@ -274,7 +283,9 @@ public class ServerListState : MonoBehaviour
         serverFilter = GUILayout.TextField(serverFilter, GUILayout.Width(150), GUILayout.Height(26));
 
         // While the filter has focus, the caret is pushed to the end of the text with nothing
-        // selected, so typing appends rather than replacing the text.
+        // selected, so typing appends rather than replacing the text. Focus moved elsewhere ends it.
+        if (focus_on_filter && GUI.GetNameOfFocusedControl() != "FilterByName")
+            focus_on_filter = false;
         if (focus_on_filter)
         {
             GUI.FocusControl("FilterByName");

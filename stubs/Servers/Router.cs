@@ -90,10 +90,11 @@ static class Router
         return new HttpResponse(Encoding.UTF8.GetBytes(Envelope(body)), "text/xml; charset=\"utf-8\"", 500);
     }
 
+    // No URLBase (it is optional): the control URL is relative to the LOCATION's host.
     static string Description()
     {
         return "<?xml version=\"1.0\"?>\n<root xmlns=\"urn:schemas-upnp-org:device-1-0\">\n<specVersion><major>1</major><minor>0</minor></specVersion>\n" +
-            "<URLBase>" + baseUrl + "</URLBase>\n<device>\n<deviceType>urn:schemas-upnp-org:device:InternetGatewayDevice:1</deviceType>\n" +
+            "<device>\n<deviceType>urn:schemas-upnp-org:device:InternetGatewayDevice:1</deviceType>\n" +
             "<friendlyName>Home router stand-in</friendlyName><manufacturer>stubs/Servers</manufacturer><modelName>RouterStandIn</modelName><UDN>" + Uuid + "</UDN>\n" +
             "<deviceList><device><deviceType>urn:schemas-upnp-org:device:WANDevice:1</deviceType><friendlyName>WAN device</friendlyName>\n" +
             "<deviceList><device><deviceType>urn:schemas-upnp-org:device:WANConnectionDevice:1</deviceType><friendlyName>WAN connection</friendlyName>\n" +

@@ -332,10 +332,24 @@ public class AccountTests : IDisposable
 		Environment.SetEnvironmentVariable("CHAT_PORT", "" + ServersFixture.FreePort());
 		try
 		{
-			StartAsGuest();
-			Play.Do("click Start playing");
-			Wait("Chat server is offline");
-			Assert.Contains("Players online  -1", Play.Screen);
+			using (Log log = new Log())
+			{
+				StartAsGuest();
+				Play.Do("click Start playing");
+				Wait("Chat server is offline");
+				Assert.Contains("Players online  -1", Play.Screen);
+				// A match is played all the same.
+				Config.serverPort = ServersFixture.FreePort();
+				Play.Do("click Host a new game");
+				Play.Do("type 0 Offline");
+				foreach (string step in new[] { "Host game/I'm ready!", "I'm ready!/Start match!", "Start match!/Press T" })
+				{
+					Play.Do("click " + step.Split('/')[0]);
+					Wait(step.Split('/')[1]);
+				}
+				Play.Frames(2);
+				Assert.False(log.Has("at GlobalChat._sendMsg"));
+			}
 		}
 		finally { Environment.SetEnvironmentVariable("CHAT_PORT", "" + ServersFixture.ChatPort); }
 	}

@@ -79,6 +79,8 @@ public class NetworkTests
 			PeerProcess.LiveUntil("Dedicated server 0/7 Open");
 			Play.Do("type 0 zzz");
 			Assert.Contains("No servers found", Screen);
+			Play.Do("type 1 hi");
+			Assert.Equal("GlobalChatTextField", GUI.GetNameOfFocusedControl());
 			Play.Do("type 0 DEDIC");
 			JoinListed("Dedicated server");
 			PeerProcess.LiveUntil("Server: Dedicated server 1/8");
@@ -327,8 +329,9 @@ public class NetworkTests
 		ToServerList();
 		HostData old = Row("Older build", "H|IT|L|3", 1, 4);
 		old.comment = "r0" + old.comment.Substring(2);
-		List(Row("Open", "H|IT|L|3", 1, 4), Row("Running", "D|DE|G|7", 2, 7), Row("Full game", "H|FR|L|3", 4, 4), Row("Private game", "H|ES|L|3", 1, 4, true), old);
-		Assert.Contains("Active servers 5", Screen);
+		List(Row("Open", "H|IT|L|3", 1, 4), Row("Running", "D|DE|G|7", 2, 7), Row("Full game", "H|FR|L|3", 4, 4), Row("Private game", "H|ES|L|3", 1, 4, true), old, Row("Short", "H", 1, 4));
+		Assert.Contains("Active servers 6", Screen);
+		Assert.DoesNotContain("Short", Screen);
 		Assert.Matches(@"\[b\d+\] Open 1/4 Open IT", Screen);
 		Assert.Matches(@"\[b\d+-\] Running 2/7 0:00 DE", Screen);
 		Assert.Matches(@"\[b\d+-\] Full game 4/4 Full FR", Screen);
@@ -348,5 +351,13 @@ public class NetworkTests
 		Assert.Contains("Active servers 1", Screen);
 		Assert.Contains("Stays 3/4", Screen);
 		Assert.DoesNotContain("Goes away", Screen);
+
+		// From the master server: once its last host is gone, the list is empty.
+		string host = Path.Combine(Directory.CreateDirectory(Environment.GetEnvironmentVariable("MASTER_SERVER_DIR")).FullName, "lone.host");
+		File.WriteAllLines(host, new[] { "gameType=SG_stealth", "gameName=Lone", "comment=r1|01/01/2020 10:00:00|H|IT|L|3", "connectedPlayers=1",
+			"playerLimit=4", "passwordProtected=False", "useNat=False", "ip=127.0.0.1", "port=1", "pid=" + Environment.ProcessId });
+		Play.Until("Lone", 5);
+		File.Delete(host);
+		Play.Until("No servers found", 5);
 	}
 }
