@@ -813,8 +813,8 @@ public class NetPlayer : MonoBehaviour
 	 	if(remotePlayer == null)
 			return;
 		
-		// stop moving when net messages are late
-		if(netDataDelta > 0.2f)
+		// stop moving when net messages are late, or have stopped
+		if(netDataDelta > 0.2f || Network.time - lastNetUpdateTime > 0.2f)
 			actor.movDir = Vector3.zero;
 		
 		// "catch up" mode for anomalous gaps between me and remote player

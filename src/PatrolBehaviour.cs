@@ -221,7 +221,7 @@ public class PatrolBehaviour : MonoBehaviour
         Debug.Log("Non trovo un path per raggiungere il POI", _targetPOI);
 
         //if I can't find path or there's an error, just try again with another POI
-        _choosePOI();
+        _targetPOI = _poiList[Random.Range(0, _poiList.Count)];
       }
       else
       {
@@ -248,7 +248,7 @@ public class PatrolBehaviour : MonoBehaviour
     if(foundNavMesh)
     {
       NavMeshPath path = new NavMeshPath();
-      if(NavMesh.CalculatePath(fromPos, toPos, layerMask, path))
+      if(NavMesh.CalculatePath(hit.position, toPos, layerMask, path))
       {
         // Partial or invalid paths are still returned; their status is only logged.
         if(path.status != NavMeshPathStatus.PathComplete)

@@ -24,8 +24,9 @@ public class SafeNumbersTest : MonoBehaviour
 
 		floatInputText = GUILayout.TextField(floatInputText); 
 		// This parses on every GUI event. Text that is not a number, including an empty field,
-		// makes float.Parse throw, and the stored value stays as it was.
-		mySafeFloat.val = float.Parse( floatInputText );
+		// leaves the stored value as it was.
+		float f;
+		if (float.TryParse( floatInputText, out f )) mySafeFloat.val = f;
 
 		GUILayout.Space (50);
 
@@ -37,7 +38,8 @@ public class SafeNumbersTest : MonoBehaviour
 		GUILayout.Label("b3: "+(int)mySafeInt.b3);
 
 		intInputText = GUILayout.TextField(intInputText); 
-		mySafeInt.val = int.Parse( intInputText );
+		int i;
+		if (int.TryParse( intInputText, out i )) mySafeInt.val = i;
 
 
 

@@ -770,7 +770,7 @@ public class Server : MonoBehaviour {
     if (!shooterID.isMine)
       shooter.nShotsLeftInMagazine.val++;
     
-    if (shooter.nShotsLeftInMagazine.val > shooter.bulletsPerMagazine) {
+    if (shooter.bulletsPerMagazine > 0 && shooter.nShotsLeftInMagazine.val > shooter.bulletsPerMagazine) {
       Debug.Log(string.Format("Out of bullets! {0}/{1}", shooter.nShotsLeftInMagazine.val, shooter.bulletsPerMagazine));
       
       shooter.nErrors++;
@@ -893,7 +893,7 @@ public class Server : MonoBehaviour {
     
     NetPlayer sender = NetPlayer.findNetPlayer(viewID);
  
-    _chat.addLine(sender.team, sender != null ? sender.profile.username : "Anonymous", msg, teamOnly);
+    _chat.addLine(sender != null ? sender.team : -1, sender != null ? sender.profile.username : "Anonymous", msg, teamOnly);
   }
   
   [RPC]
@@ -1525,7 +1525,7 @@ public class Server : MonoBehaviour {
     int checkedIndex = 0;
     
     for (int tries = 0; tries < 100; tries++) {
-      int randomSpawnPoint = Random.Range(0, 9); // 10 sono gli spawn point generici !! gli altri 2 sono solo per i ladri e i poliziotti!
+      int randomSpawnPoint = Random.Range(0, 10); // 10 sono gli spawn point generici !! gli altri 2 sono solo per i ladri e i poliziotti!
       
       bool isFreeSpawnPoint = true;
 
@@ -1614,6 +1614,9 @@ public class Server : MonoBehaviour {
 	  break;
 	}
       }
+      // A player who has left gets no results.
+      if (np == null)
+	continue;
 	
       int nPlays_guard = int.Parse(node.Attributes["npg"].InnerText);
       int nPlays_thief = int.Parse(node.Attributes["npt"].InnerText);

@@ -20,6 +20,7 @@ public class StartTests
 
 		Play.Do("type 0 abc");
 		Assert.Contains("Get value: 1.5\n", Play.Screen);
+		Assert.Contains("Get value: 258\n", Play.Screen);
 		Assert.Contains("[t0] abc", Play.Screen);
 	}
 
