@@ -338,7 +338,8 @@ public class AccountTests : IDisposable
 				Play.Do("click Start playing");
 				Wait("Chat server is offline");
 				Assert.Contains("Players online  -1", Play.Screen);
-				// A match is played all the same.
+				// A match is played all the same (without the players of an earlier test's world).
+				NetPlayer.players.Clear();
 				Config.serverPort = ServersFixture.FreePort();
 				Play.Do("click Host a new game");
 				Play.Do("type 0 Offline");
