@@ -13,7 +13,7 @@ public class GuardOnlyCollider : MonoBehaviour {
 	public void updateCollisions(){
 		foreach(NetPlayer pl in NetPlayer.players){
 			CapsuleCollider cc	= pl.GetComponentInChildren<CapsuleCollider>();
-			if(pl.team == 1){
+			if(pl.team == NetworkGame.TEAM_THIEVES){
 				Physics.IgnoreCollision(collider, cc);
 			}
 		}

@@ -87,7 +87,7 @@ public class InGameState : MonoBehaviour {
 			
 			
 			
-			if(NetPlayer.myNetPlayer.team == 0) {
+			if(NetPlayer.myNetPlayer.team == NetworkGame.TEAM_GUARDS) {
 				Rect r = new Rect(5, 5, 500, 300);
 				
 				// Each text is drawn twice: black offset by 2 px as a shadow, then white at the
@@ -100,7 +100,7 @@ public class InGameState : MonoBehaviour {
 				GUI.Label(r, "Defend the precious object!", "Objective text");
 				
 			}
-			else if (NetPlayer.myNetPlayer.team == 1) {
+			else if (NetPlayer.myNetPlayer.team == NetworkGame.TEAM_THIEVES) {
 				Rect r = new Rect(5, 5, 48, 48);
 				GUI.color = new Color(1.0f, 1.0f, 1.0f, 0.75f);
 				GUI.Label(r, string.Empty, "Time left bg");
@@ -305,11 +305,11 @@ public class InGameState : MonoBehaviour {
 	
 	void _drawTeam(int team) {
 		GUILayoutOption width = GUILayout.Width(30);
-		Color32 col_team = (team == 0)? new Color32(49,105,156,255): new Color32(181,51,51,255);
+		Color32 col_team = (team == NetworkGame.TEAM_GUARDS)? new Color32(49,105,156,255): new Color32(181,51,51,255);
 		
 		GUILayout.BeginVertical();
 		
-		if(team == 0) {
+		if(team == NetworkGame.TEAM_GUARDS) {
 			GUILayout.Label(_gameState.nWin_guardsTeam.ToString(), "InGame blue score");
 			// Draws the team label over the score's rect by reading the last layout rect, so it
 			// must follow the score label directly.
@@ -320,7 +320,7 @@ public class InGameState : MonoBehaviour {
 			GUI.Label(GUILayoutUtility.GetLastRect(), _gameState.redTeamLabel, "Red team label");
 		}
 		
-		GUILayout.BeginVertical(team == 0? "InGame blue panel":"InGame red panel");
+		GUILayout.BeginVertical(team == NetworkGame.TEAM_GUARDS? "InGame blue panel":"InGame red panel");
 		
 		GUI.color = new Color32(152,150,138,230); 
 		GUILayout.BeginHorizontal();
@@ -426,9 +426,9 @@ public class InGameState : MonoBehaviour {
 		GUILayout.BeginHorizontal(GUILayout.Width(Screen.width));
 			GUILayout.FlexibleSpace();
 			GUI.color = new Color(1f,1f,1f,0.95f);
-			_drawTeam(0);
+			_drawTeam(NetworkGame.TEAM_GUARDS);
 			GUI.color = new Color(1f,1f,1f,0.95f);
-			_drawTeam(1);
+			_drawTeam(NetworkGame.TEAM_THIEVES);
 			GUILayout.FlexibleSpace();
 		GUILayout.EndHorizontal();
 		

@@ -50,8 +50,7 @@ public class InteractiveObject : MonoBehaviour {
 		if(other.gameObject.layer == _actorLayer) {
 			LocalPlayer lp	= other.gameObject.GetComponent<LocalPlayer>();
 			if(lp!=null){
-				// Team 0 counts as guard and team 1 as thief.
-				if(usableBy==UsableBy.ALL || (NetPlayer.myNetPlayer.team == 0 && usableBy == UsableBy.GUARD) || (NetPlayer.myNetPlayer.team == 1 && usableBy == UsableBy.THIEF)){
+				if(usableBy==UsableBy.ALL || (NetPlayer.myNetPlayer.team == NetworkGame.TEAM_GUARDS && usableBy == UsableBy.GUARD) || (NetPlayer.myNetPlayer.team == NetworkGame.TEAM_THIEVES && usableBy == UsableBy.THIEF)){
 					showActionMsg = true;
 				}else{
 					_showOtherMsg	=true;

@@ -217,8 +217,8 @@ public class LobbyState : MonoBehaviour
 		
 		GUILayout.BeginHorizontal();
 		
-		_drawTeam(0);
-		_drawTeam(1);
+		_drawTeam(NetworkGame.TEAM_GUARDS);
+		_drawTeam(NetworkGame.TEAM_THIEVES);
 		
 		GUILayout.EndHorizontal();
 		
@@ -248,7 +248,7 @@ public class LobbyState : MonoBehaviour
 		
 		GUILayout.BeginHorizontal();
 		
-		if(NetPlayer.myNetPlayer.team == 0)
+		if(NetPlayer.myNetPlayer.team == NetworkGame.TEAM_GUARDS)
 		{
 			for(int i=0;i<NetPlayer.myNetPlayer.prefab_guardClasses.Length;i++)
 			{
@@ -276,7 +276,7 @@ public class LobbyState : MonoBehaviour
 		GUILayout.Space(10);
 		
 		PlayerClass playerClass = null;
-		if(NetPlayer.myNetPlayer.team == 0)
+		if(NetPlayer.myNetPlayer.team == NetworkGame.TEAM_GUARDS)
 			playerClass = NetPlayer.myNetPlayer.prefab_guardClasses[NetPlayer.myNetPlayer.classIndex];
 		else
 			playerClass = NetPlayer.myNetPlayer.prefab_thiefClasses[NetPlayer.myNetPlayer.classIndex];
@@ -318,7 +318,7 @@ public class LobbyState : MonoBehaviour
 			if(GUILayout.Button("Switch team", "button_small_font"))
 			{
 				// Request a team switch
-				Server.setTeam(NetPlayer.myNetPlayer, (NetPlayer.myNetPlayer.team==0)?1:0);
+				Server.setTeam(NetPlayer.myNetPlayer, (NetPlayer.myNetPlayer.team==NetworkGame.TEAM_GUARDS)?NetworkGame.TEAM_THIEVES:NetworkGame.TEAM_GUARDS);
 			}
 			
 			GUI.enabled = true;
@@ -436,7 +436,7 @@ public class LobbyState : MonoBehaviour
             {
                 foreach (NetPlayer player in NetPlayer.players)
                 {
-                    Server.setTeam(player, (player.team == 0) ? 1 : 0);
+                    Server.setTeam(player, (player.team == NetworkGame.TEAM_GUARDS) ? NetworkGame.TEAM_THIEVES : NetworkGame.TEAM_GUARDS);
                 }
                 Server._instance.sendSystemChatMsg(string.Format("Admin switched all players"), true, true);
             }
@@ -588,7 +588,7 @@ public class LobbyState : MonoBehaviour
         foreach (NetPlayer player in NetPlayer.players)
         {
             all.Add(player);
-            if (player.team == 0)
+            if (player.team == NetworkGame.TEAM_GUARDS)
                 guards.Add(player);
             else
                 thieves.Add(player);
@@ -602,17 +602,17 @@ public class LobbyState : MonoBehaviour
             for (int i = 0; i < all.Count; i++)
             {
                 NetPlayer player = all[i];
-                Server.setTeam(player, (i < guards.Count) ? 0 : 1);
+                Server.setTeam(player, (i < guards.Count) ? NetworkGame.TEAM_GUARDS : NetworkGame.TEAM_THIEVES);
             }
 
             bool b = true;
             foreach (NetPlayer player in guards)
             {
-                if (player.team == 1) { b = false; break; }
+                if (player.team == NetworkGame.TEAM_THIEVES) { b = false; break; }
             }
             foreach (NetPlayer player in thieves)
             {
-                if (player.team == 0) { b = false; break; }
+                if (player.team == NetworkGame.TEAM_GUARDS) { b = false; break; }
             }
             if (!b) break; 
         }
@@ -622,9 +622,9 @@ public class LobbyState : MonoBehaviour
 
 	void _drawTeam( int team )
 	{
-		Color txtCol = (team==0)?new Color32(49,105,156,255):new Color32(181,51,51,255);
+		Color txtCol = (team==NetworkGame.TEAM_GUARDS)?new Color32(49,105,156,255):new Color32(181,51,51,255);
 		GUI.color = new Color(1f,1f,1f,0.9f);
-		GUILayout.BeginVertical((team==0)?"Lobby blue panel":"Lobby red panel");
+		GUILayout.BeginVertical((team==NetworkGame.TEAM_GUARDS)?"Lobby blue panel":"Lobby red panel");
 		GUI.color = new Color32(152,150,138,255);
 		
 		GUILayout.BeginHorizontal();
@@ -700,11 +700,11 @@ public class LobbyState : MonoBehaviour
 			if(Network.isServer && !player.networkView.isMine)
 			{
 				GUI.color = Color.white;
-				if(GUILayout.Button(txt_forceTeamSwitch, (team==0)?"Force switch right":"Force switch left"))
+				if(GUILayout.Button(txt_forceTeamSwitch, (team==NetworkGame.TEAM_GUARDS)?"Force switch right":"Force switch left"))
 				{
 					// Request a team switch
-					Server.setTeam(player, (team==0)?1:0);
-				    Server._instance.sendSystemChatMsg(string.Format((team==0)?"Admin moved {0} to Thieves":"Admin moved {0} to Guards", player.profile.username), true, true);
+					Server.setTeam(player, (team==NetworkGame.TEAM_GUARDS)?NetworkGame.TEAM_THIEVES:NetworkGame.TEAM_GUARDS);
+				    Server._instance.sendSystemChatMsg(string.Format((team==NetworkGame.TEAM_GUARDS)?"Admin moved {0} to Thieves":"Admin moved {0} to Guards", player.profile.username), true, true);
                 }
 			}
 			

@@ -32,8 +32,8 @@ public class Mode_GaT : GameMode {
 
     public override void onPlayerDeath(NetPlayer shooter, NetPlayer victim) {
         log("player death");
-        // Only team 1 carries stolen objects. Guards just respawn.
-        if (victim.team == 1) {
+        // Only thieves carry stolen objects. Guards just respawn.
+        if (victim.team == NetworkGame.TEAM_THIEVES) {
             // Iterates over a copy because RPCMode.All also runs the handler on this machine,
             // which may change stolenObjects during the loop.
             var stolenObjsCopy = new List<InteractiveObjectTarget>(victim.stolenObjects);
@@ -68,7 +68,7 @@ public class Mode_GaT : GameMode {
     public override void onPlayerDisconnected(NetPlayer leaver) {
         log("Player disconnected: " + leaver.profile.username);
         // Same drop rule as on death, but with no respawn.
-        if (leaver.team == 1) {
+        if (leaver.team == NetworkGame.TEAM_THIEVES) {
             var stolenObjsCopy = new List<InteractiveObjectTarget>(leaver.stolenObjects);
             foreach (var obj in stolenObjsCopy) {
                 UnityEngine.Debug.Log("Resetting state of stolen object: " + obj.name);

@@ -160,7 +160,7 @@ public class NetPlayer : MonoBehaviour
 	{
 		get
 		{
-			if(team == 0)
+			if(team == NetworkGame.TEAM_GUARDS)
 				return prefab_guardClasses[classIndex];
 			else
 				return prefab_thiefClasses[classIndex];
@@ -192,7 +192,7 @@ public class NetPlayer : MonoBehaviour
 	{
 		get
 		{
-			if(team == 0)
+			if(team == NetworkGame.TEAM_GUARDS)
 				return prefab_guardClasses[classIndex].max_hp.val;
 			else
 				return prefab_thiefClasses[classIndex].max_hp.val;
@@ -203,7 +203,7 @@ public class NetPlayer : MonoBehaviour
 	{
 		get
 		{
-		    if(team == 0)
+		    if(team == NetworkGame.TEAM_GUARDS)
 			    return prefab_guardClasses[classIndex].weapon_primary.bulletsPerMagazine.val;
 			else
 			    return prefab_thiefClasses[classIndex].weapon_primary.bulletsPerMagazine.val;
@@ -214,7 +214,7 @@ public class NetPlayer : MonoBehaviour
 	{
 		get
 		{
-		    if(team == 0)
+		    if(team == NetworkGame.TEAM_GUARDS)
 			    return prefab_guardClasses[classIndex].weapon_primary.weaponType;
 			else
 			    return prefab_thiefClasses[classIndex].weapon_primary.weaponType;
@@ -226,7 +226,7 @@ public class NetPlayer : MonoBehaviour
 	/// </summary>
 	public float getWeaponDamage(float distance)
 	{
-		if(team == 0)
+		if(team == NetworkGame.TEAM_GUARDS)
 		{
 			float baseDamage = prefab_guardClasses[classIndex].weapon_primary.damage.val;
 			float distFactor = Mathf.Clamp01(prefab_guardClasses[classIndex].weapon_primary.damageByDistance.Evaluate(distance));
@@ -244,7 +244,7 @@ public class NetPlayer : MonoBehaviour
 	{
 		get
 		{
-		    if(team == 0)
+		    if(team == NetworkGame.TEAM_GUARDS)
 			    return prefab_guardClasses[classIndex].weapon_primary.autoRepeat;
 			else
 			    return prefab_thiefClasses[classIndex].weapon_primary.autoRepeat;
@@ -255,7 +255,7 @@ public class NetPlayer : MonoBehaviour
 	{
 		get
 		{
-		    if(team == 0)
+		    if(team == NetworkGame.TEAM_GUARDS)
 			    return prefab_guardClasses[classIndex].weapon_primary.reloadTime.val;
 			else
 			    return prefab_thiefClasses[classIndex].weapon_primary.reloadTime.val;
@@ -266,7 +266,7 @@ public class NetPlayer : MonoBehaviour
 	{
 		get
 		{
-		    if(team == 0)
+		    if(team == NetworkGame.TEAM_GUARDS)
 			    return prefab_guardClasses[classIndex].weapon_primary.minTimeBetweenShots.val;
 			else
 			    return prefab_thiefClasses[classIndex].weapon_primary.minTimeBetweenShots.val;
@@ -393,18 +393,18 @@ public class NetPlayer : MonoBehaviour
 		{
 			if(networkView.isMine)
 			{
-				if(team == 0)
+				if(team == NetworkGame.TEAM_GUARDS)
 					localPlayer.loadCharacterModel(prefab_guardClasses[classIndex].model);
 				else
 					localPlayer.loadCharacterModel(prefab_thiefClasses[classIndex].model);
 				
 				localPlayer.useMaterialRecursive( 
-				    team == 0 ? localPlayer.mat_guard_outline : localPlayer.mat_thief_outline
+				    team == NetworkGame.TEAM_GUARDS ? localPlayer.mat_guard_outline : localPlayer.mat_thief_outline
 				);
 			}
 			else
 			{
-				if(team == 0)
+				if(team == NetworkGame.TEAM_GUARDS)
 					remotePlayer.loadCharacterModel(prefab_guardClasses[classIndex].model);
 				else
 					remotePlayer.loadCharacterModel(prefab_thiefClasses[classIndex].model);
@@ -412,11 +412,11 @@ public class NetPlayer : MonoBehaviour
 				// Teammates get the outline material and opponents get the plain one.
 				if((myNetPlayer.team == team))
 					remotePlayer.useMaterialRecursive( 
-					    team == 0 ? remotePlayer.mat_guard_outline : remotePlayer.mat_thief_outline
+					    team == NetworkGame.TEAM_GUARDS ? remotePlayer.mat_guard_outline : remotePlayer.mat_thief_outline
 					);
 				else
 					remotePlayer.useMaterialRecursive( 
-					    team == 0 ? remotePlayer.mat_guard : remotePlayer.mat_thief
+					    team == NetworkGame.TEAM_GUARDS ? remotePlayer.mat_guard : remotePlayer.mat_thief
 					);
 			}
 		}
@@ -425,7 +425,7 @@ public class NetPlayer : MonoBehaviour
 			// A dedicated server loads models only for remote players and sets no materials.
 			if(!networkView.isMine)
 			{
-				if(team == 0)
+				if(team == NetworkGame.TEAM_GUARDS)
 					remotePlayer.loadCharacterModel(prefab_guardClasses[classIndex].model);
 				else
 					remotePlayer.loadCharacterModel(prefab_thiefClasses[classIndex].model);

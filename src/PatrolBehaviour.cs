@@ -108,8 +108,8 @@ public class PatrolBehaviour : MonoBehaviour
 
       foreach(NetPlayer np in _vision.nearPlayers)
       {
-        // Players on team 0 are never treated as enemies.
-        if(np.team == 0)
+        // Fellow guards are never treated as enemies.
+        if(np.team == NetworkGame.TEAM_GUARDS)
           continue;
 
         // Only players whose inLight is above zero can be spotted.

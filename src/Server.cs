@@ -1046,7 +1046,7 @@ public class Server : MonoBehaviour {
       if (spawn.index == np.spawnPointIndex.val) {
 	np.setSpawnPos(spawn.transform.position);
 
-	if (spawn.playerType == SpawnPoint.PlayerType.GUARD && np.team == 0) {
+	if (spawn.playerType == SpawnPoint.PlayerType.GUARD && np.team == NetworkGame.TEAM_GUARDS) {
 
 	  if (np.localPlayer != null) {
 	    np.localPlayer.spotlightEnabled = true;
@@ -1056,7 +1056,7 @@ public class Server : MonoBehaviour {
 	  
 	  return;
 	}
-	else if (spawn.playerType == SpawnPoint.PlayerType.THIEF && np.team == 1) {
+	else if (spawn.playerType == SpawnPoint.PlayerType.THIEF && np.team == NetworkGame.TEAM_THIEVES) {
 	  if (np.localPlayer != null) {
 	    np.localPlayer.spotlightEnabled = false;
 	  } else {
@@ -1079,7 +1079,7 @@ public class Server : MonoBehaviour {
     MatchObjectiveUI ui = FindObjectOfType(typeof(MatchObjectiveUI)) as MatchObjectiveUI;
     
     if (!GameState.instance.dedicatedServer) {
-      if (NetPlayer.myNetPlayer.team == 1) { // i ladri sanno qual'e' il loro obiettivo
+      if (NetPlayer.myNetPlayer.team == NetworkGame.TEAM_THIEVES) { // i ladri sanno qual'e' il loro obiettivo
 
 	GameState.instance.match.thiefObjectiveName = targetName;
 	GameState.instance.match.thiefObjectiveIcon = NetworkGame.instance.allWhiteTex;
@@ -1127,7 +1127,7 @@ public class Server : MonoBehaviour {
       }
     }
 
-    if (NetPlayer.myNetPlayer.team == 1 && !found) {
+    if (NetPlayer.myNetPlayer.team == NetworkGame.TEAM_THIEVES && !found) {
       Debug.LogError("Can't find target icon for " + gs.match.thiefObjectiveName);
     }
     
@@ -1553,14 +1553,14 @@ public class Server : MonoBehaviour {
     }
     else {
       foreach (NetPlayer np in NetPlayer.players) {
-	if (toThieves && np.team == 1) {
+	if (toThieves && np.team == NetworkGame.TEAM_THIEVES) {
 
 	  if (Network.isServer && np.networkView.isMine)
 	    _chat.addLine(-1, string.Empty, msg, false);
 	  else
 	    networkView.RPC("C_sysMsg", np.networkView.owner, msg);
 	  
-	} else if (toGuards && np.team == 0) {
+	} else if (toGuards && np.team == NetworkGame.TEAM_GUARDS) {
 	  
 	  if (Network.isServer && np.networkView.isMine)
 	    _chat.addLine(-1, string.Empty, msg, false);
