@@ -31,7 +31,7 @@ public class ConnectState : MonoBehaviour {
 	IEnumerator OnEnterState() {
 		serverPassword = string.Empty;
 		
-		connectingTimeout = 10;
+		connectingTimeout = Config.joinTimeout;
 		
 		// Waiting one frame lets the state become active before the password prompt is shown.
 		yield return null;

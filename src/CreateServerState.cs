@@ -92,9 +92,9 @@ public class CreateServerState : MonoBehaviour {
 		serverName = serverName.Replace("|", string.Empty);
 		
 		// Max length
-		if (serverName.Length > 37) {
+		if (serverName.Length > Config.maxServerNameLength) {
 			// Example: a 40 character name keeps its first 37 characters.
-			serverName = serverName.Substring(0, 37);
+			serverName = serverName.Substring(0, Config.maxServerNameLength);
 		}
 		
 		// PlayerPrefs is written only when the text changes, not on every GUI pass.

@@ -395,8 +395,8 @@ public class GameState : MonoBehaviour
 		data += "|" + (int)GetComponent<NATConnectionTest>().connectionTestResult;
 		
 		Debug.Log("MasterServer update: " + data);
-		// Host lists must be requested with the same "SG_stealth" type string.
-		MasterServer.RegisterHost("SG_stealth", serverNameTxt, data);
+		// Host lists must be requested with the same Config.serverID type string.
+		MasterServer.RegisterHost(Config.serverID, serverNameTxt, data);
 	}
 	
 	// main server
@@ -441,7 +441,7 @@ public class GameState : MonoBehaviour
 	
 	public void updateServerList(){
 		MasterServer.ClearHostList();
-		MasterServer.RequestHostList("SG_stealth");
+		MasterServer.RequestHostList(Config.serverID);
 	}
 
 	public void quitServer(){

@@ -497,7 +497,7 @@ public class GlobalChat : MonoBehaviour {
 
 		// Removes at most one message per GUI pass, so the list shrinks back to 150 gradually, not
 		// at once.
-		lock(_chatMessages) if(_chatMessages.Count>150){
+		lock(_chatMessages) if(_chatMessages.Count>Config.maxGlobalChatLines){
 			_chatMessages.RemoveAt(0);
 		}
 
@@ -566,7 +566,7 @@ public class GlobalChat : MonoBehaviour {
 
 				string publicUserProfileUrl = string.Format(
 					"<color={0}>{1}</color> - Click to see full profile",
-					"#d57801",
+					Config.color_orangeText,
 					username
 				);
 				
@@ -639,13 +639,13 @@ public class GlobalChat : MonoBehaviour {
 
 	public void addMatchLine(string actorName, string line){
 		if(actorName=="system"){
-			_matchLines.Add(string.Format("<color={0}>{1}</color>",					"#d57801",					line.Trim()));
+			_matchLines.Add(string.Format("<color={0}>{1}</color>",					Config.color_orangeText,					line.Trim()));
 		}else{
 			_matchLines.Add(string.Format("{0}<color=#969696> :  {1}</color>",actorName, line.Trim()));
 		}
 
 		// Match chat keeps the newest 150 lines.
-		if(_matchLines.Count>150){
+		if(_matchLines.Count>Config.maxGlobalChatLines){
 			_matchLines.RemoveAt(0);
 		}
 

@@ -111,7 +111,7 @@ public class InGameState : MonoBehaviour {
 				r = new Rect(60, 8, 500, 48);
 				
 				string txt = string.Format("Steal the {0}", _gameState.match.thiefObjectiveName);
-				string txt_colored = string.Format("<color={0}>Steal the</color> <color={1}>{2}</color>", "#969696", "#d57801", _gameState.match.thiefObjectiveName);
+				string txt_colored = string.Format("<color={0}>Steal the</color> <color={1}>{2}</color>", "#969696", Config.color_orangeText, _gameState.match.thiefObjectiveName);
 				
 				GUI.color = Color.black;
 				r.x += 2; r.y += 2;
@@ -130,10 +130,10 @@ public class InGameState : MonoBehaviour {
 						if(_gameState.match.thiefObjectiveName == objTarget.param1) {
 							GUI.color = Color.black;
 							r.x += 2; r.y += 2;
-							GUI.Label(r, string.Format("<color={0}>Win the match by reaching one escape point!</color>", "#d57801"), "Objective text");
+							GUI.Label(r, string.Format("<color={0}>Win the match by reaching one escape point!</color>", Config.color_orangeText), "Objective text");
 							GUI.color = Color.white;
 							r.x -= 2; r.y -= 2;
-							GUI.Label(r, string.Format("<color={0}>Win the match by reaching one escape point!</color>", "#d57801"), "Objective text");
+							GUI.Label(r, string.Format("<color={0}>Win the match by reaching one escape point!</color>", Config.color_orangeText), "Objective text");
 							break;
 						}
 					}
@@ -371,8 +371,8 @@ public class InGameState : MonoBehaviour {
 				if(username == string.Empty)
 					username = netPlayer.profile.uid.ToString();
 
-				if(username.Length > 18)
-					username = username.Substring(0, 18);
+				if(username.Length > Config.maxBattleNameLength)
+					username = username.Substring(0, Config.maxBattleNameLength);
 				
 				// The tooltip carries the player's uid with a "user:" prefix.
 				GUIContent txt = new GUIContent(username, "user:"+netPlayer.profile.uid);

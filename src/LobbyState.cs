@@ -668,8 +668,8 @@ public class LobbyState : MonoBehaviour
 			string username = player.profile.username.Trim();
 			if(username == string.Empty)
 				username = player.profile.uid.ToString();
-			if(username.Length > 18)
-				username = username.Substring(0, 18);
+			if(username.Length > Config.maxBattleNameLength)
+				username = username.Substring(0, Config.maxBattleNameLength);
 			
 			string playerName = username + " (" + player.playerClass.weapon_primary.name + ")";
 			GUIContent content = new GUIContent(playerName, "user:"+player.profile.uid);

@@ -32,7 +32,7 @@ public class MatchObjectiveUI : MonoBehaviour {
 		
 		string s = string.Format("Match objective: steal the {0} and escape", _objectiveName);
 		
-		string s2 = string.Format("Match objective: steal the <color={0}>{1}</color> and escape", "#d57801", _objectiveName);
+		string s2 = string.Format("Match objective: steal the <color={0}>{1}</color> and escape", Config.color_orangeText, _objectiveName);
 		
 		// Guards are not told which item is the target.
 		if(NetPlayer.myNetPlayer.team == NetworkGame.TEAM_GUARDS) {

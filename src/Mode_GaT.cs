@@ -44,7 +44,7 @@ public class Mode_GaT : GameMode {
             // Checked before the Clear below, so the chat message only appears when something was
             // actually lost.
             if (victim.stolenObjects.Count != 0) {
-                sendSystemChatMsg( string.Format("<color={0}>{1}</color> loses all stolen objects", "#cc3431", victim.profile.username), true, true );
+                sendSystemChatMsg( string.Format("<color={0}>{1}</color> loses all stolen objects", Config.color_red_team, victim.profile.username), true, true );
             }
             victim.stolenObjects.Clear();
         }
@@ -75,7 +75,7 @@ public class Mode_GaT : GameMode {
                 Server._instance.networkView.RPC("C_resetThiefTarget", RPCMode.All, obj.name);
             }
             if (leaver.stolenObjects.Count != 0) {
-                sendSystemChatMsg( string.Format("<color={0}>{1}</color> loses all stolen objects", "#cc3431", leaver.profile.username), true, true );
+                sendSystemChatMsg( string.Format("<color={0}>{1}</color> loses all stolen objects", Config.color_red_team, leaver.profile.username), true, true );
             }
             leaver.stolenObjects.Clear();
         }

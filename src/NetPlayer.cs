@@ -814,7 +814,7 @@ public class NetPlayer : MonoBehaviour
 			return;
 		
 		// stop moving when net messages are late, or have stopped
-		if(netDataDelta > 0.2f || Network.time - lastNetUpdateTime > 0.2f)
+		if(netDataDelta > Config.maxExtrapolationTime || Network.time - lastNetUpdateTime > Config.maxExtrapolationTime)
 			actor.movDir = Vector3.zero;
 		
 		// "catch up" mode for anomalous gaps between me and remote player

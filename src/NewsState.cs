@@ -37,7 +37,7 @@ public class NewsState : MonoBehaviour
 			if(GUI.Button(greenlightBannerRect, "Help us get on steam!", "Greenlight banner"))
 			{
 				GA.API.Design.NewEvent("Player:OpenGreenlight");
-				Application.OpenURL("http://steamcommunity.com/sharedfiles/filedetails/?id=146300701");
+				Application.OpenURL(Config.URL_greenlight);
 			}
 
 			//- char buttons
@@ -46,7 +46,7 @@ public class NewsState : MonoBehaviour
 			if(GUI.Button(new Rect(190,charactersRect.y-35,300,30), "Vote and help us get on Steam!", "Char Vignette"))
 			{
 				GA.API.Design.NewEvent("Player:OpenGreenlight");
-				Application.OpenURL("http://steamcommunity.com/sharedfiles/filedetails/?id=146300701");
+				Application.OpenURL(Config.URL_greenlight);
 			}
 
 			//- first part - left and right panels

@@ -102,7 +102,7 @@ public class Server : MonoBehaviour {
 	}
       }
       
-      if (NetPlayer.players.Count < 4)
+      if (NetPlayer.players.Count < Config.minDedicatedServerPlayers)
 	allReady = false;
       
       if (allReady) {
@@ -480,7 +480,7 @@ public class Server : MonoBehaviour {
     GameState.instance.nWin_thievesTeam++;
     broadcastPlayerStatsUpdate();
     
-    sendSystemChatMsg(string.Format("<color={0}>{1}</color> escaped with the {2}", "#cc3431", np.profile.username, GameState.instance.match.thiefObjectiveName), true, true);
+    sendSystemChatMsg(string.Format("<color={0}>{1}</color> escaped with the {2}", Config.color_red_team, np.profile.username, GameState.instance.match.thiefObjectiveName), true, true);
 
     GameState.instance.match.thiefObjectiveName = string.Empty;
 
@@ -540,8 +540,8 @@ public class Server : MonoBehaviour {
       networkView.RPC("C_stolen", np.networkView.owner, np.networkView.viewID, objID);
     }
     
-    sendSystemChatMsg(string.Format("<color={0}>{1}</color> stole the {2}", "#cc3431", np.profile.username, objID), true, false);
-    sendSystemChatMsg(string.Format("<color={0}>{1}</color> stole something", "#cc3431", np.profile.username), false, true);
+    sendSystemChatMsg(string.Format("<color={0}>{1}</color> stole the {2}", Config.color_red_team, np.profile.username, objID), true, false);
+    sendSystemChatMsg(string.Format("<color={0}>{1}</color> stole something", Config.color_red_team, np.profile.username), false, true);
   }
   
   

@@ -125,12 +125,12 @@ public class ServerListState : MonoBehaviour
         GUILayout.FlexibleSpace();
 
         GUILayout.Label("Active servers", "ServerList info");
-        GUILayout.Label(string.Format("<color={0}>{1}</color>", "#d57801", serverList.serverCount), "ServerList info number");
+        GUILayout.Label(string.Format("<color={0}>{1}</color>", Config.color_orangeText, serverList.serverCount), "ServerList info number");
 
         GUILayout.FlexibleSpace();
 
         GUILayout.Label("Players online", "ServerList info");
-        GUILayout.Label(string.Format("<color={0}>{1}{2}</color>", "#d57801", globalPlayersNumberString, _globalChat.numPlayersInChat), "ServerList info number");
+        GUILayout.Label(string.Format("<color={0}>{1}{2}</color>", Config.color_orangeText, globalPlayersNumberString, _globalChat.numPlayersInChat), "ServerList info number");
         
         GUILayout.FlexibleSpace();
 
@@ -191,8 +191,8 @@ public class ServerListState : MonoBehaviour
             GUI.enabled = !(server.isFull || server.inGame);
 
             string serverName = server.hostData.gameName.Trim();
-            if(serverName.Length > 37)
-                serverName = serverName.Substring(0, 37);
+            if(serverName.Length > Config.maxServerNameLength)
+                serverName = serverName.Substring(0, Config.maxServerNameLength);
             // Debug view: the server name is replaced by the host's NAT connectivity type, or "-"
             // when unknown.
             if (showNatType)
@@ -419,7 +419,7 @@ public class ServerListState : MonoBehaviour
             if (!Network.isClient && !Network.isServer)
             {
                 MasterServer.ClearHostList();
-                MasterServer.RequestHostList("SG_stealth");
+                MasterServer.RequestHostList(Config.serverID);
             }
 
             yield return new WaitForSeconds(3);
