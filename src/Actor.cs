@@ -127,11 +127,11 @@ public class Actor : MonoBehaviour
 		{
 			// The cosine gives the forward/back share and the sine the right/left share. At 90°
 			// the targets are FrontBack 0 and RightLeft 1, eased at 7*fixedDeltaTime per step.
-			float tFB = Mathf.Cos( Mathf.Deg2Rad * deltaHeading );
-			frontBack = Mathf.Lerp( frontBack, tFB , 7 * Time.fixedDeltaTime  );
+			float targetFrontBack = Mathf.Cos( Mathf.Deg2Rad * deltaHeading );
+			frontBack = Mathf.Lerp( frontBack, targetFrontBack , 7 * Time.fixedDeltaTime  );
 			
-			float tRL = Mathf.Sin( Mathf.Deg2Rad * deltaHeading );
-			rightLeft = Mathf.Lerp( rightLeft, tRL, 7 * Time.fixedDeltaTime );
+			float targetRightLeft = Mathf.Sin( Mathf.Deg2Rad * deltaHeading );
+			rightLeft = Mathf.Lerp( rightLeft, targetRightLeft, 7 * Time.fixedDeltaTime );
 		}
 		else
 		{

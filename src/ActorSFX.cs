@@ -97,17 +97,17 @@ public class ActorSFX : MonoBehaviour {
 
 		float vol = 1;
 
-		float val = 0.5f + Random.value * 0.3f;
+		float swooshVolume = 0.5f + Random.value * 0.3f;
 		// The swoosh plays at 0.125–0.2. The hit plays at 0.8–1.0, cut to a tenth on a miss.
-		val *= 0.25f;
+		swooshVolume *= 0.25f;
 		shotgun_src1.pitch = 0.85f + Random.value * 0.3f;
-		shotgun_src1.PlayOneShot( sfx_stab_swoosh, val*vol );
+		shotgun_src1.PlayOneShot( sfx_stab_swoosh, swooshVolume*vol );
 
-		float val2 = 0.8f + Random.value * 0.2f;
+		float hitVolume = 0.8f + Random.value * 0.2f;
 		if( !hit )
-			val2 *= 0.1f;
+			hitVolume *= 0.1f;
 		shotgun_src2.pitch = 0.85f + Random.value * 0.3f;
-		shotgun_src2.PlayOneShot( sfx_stab_hit, val2*vol );
+		shotgun_src2.PlayOneShot( sfx_stab_hit, hitVolume*vol );
 	}
 
 

@@ -55,7 +55,7 @@ public abstract class GameMode {
             Server._instance.networkView.RPC("C_spawn", RPCMode.All, deadPlayer.networkView.viewID, spawnPointIndex);
     }
 
-    protected void sendSystemChatMsg(string message, bool toBlueTeam, bool toRedTeam) {
-        Server._instance.sendSystemChatMsg(message, toBlueTeam, toRedTeam);
+    protected void sendSystemChatMsg(string message, bool toThieves, bool toGuards) {
+        Server._instance.sendSystemChatMsg(message, toThieves, toGuards);
     }
 }

@@ -272,8 +272,8 @@ public class GameState : MonoBehaviour
 		
 		Debug.Log("[GS] Creating local NetPlayer");
 		// Spawned far outside the map until the match places it.
-		Vector3 randomPos = new Vector3(-1000, 0, -1000);
-		Network.Instantiate(netPlayerPrefab, randomPos, Quaternion.identity, 0);
+		Vector3 offMapPos = new Vector3(-1000, 0, -1000);
+		Network.Instantiate(netPlayerPrefab, offMapPos, Quaternion.identity, 0);
 	}
 	
 	void OnFailedToConnect(NetworkConnectionError error){

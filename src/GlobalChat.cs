@@ -564,7 +564,7 @@ public class GlobalChat : MonoBehaviour {
 					return;
 				}
 
-				string publicUserProfileUrl = string.Format(
+				string tooltipText = string.Format(
 					"<color={0}>{1}</color> - Click to see full profile",
 					Config.color_orangeText,
 					username
@@ -576,7 +576,7 @@ public class GlobalChat : MonoBehaviour {
 				r.x = Mathf.Min(Screen.width - r.width, r.x);
 				r.y = Mathf.Min(Screen.height - r.height, r.y);
 				
-				GUI.Label(r, publicUserProfileUrl, "tooltip");
+				GUI.Label(r, tooltipText, "tooltip");
 			}
 		}
 	}

@@ -69,13 +69,13 @@ public class InGameState : MonoBehaviour {
 		
 		int btns = 8;
 		Vector2 center = new Vector2(Screen.width/2, Screen.height/2);
-		float alpha = 0;
+		float angle = 0;
 		
 		for(int i=0; i<btns; i++) {
-			_drawQuickChatBtn(center, alpha, i.ToString());
+			_drawQuickChatBtn(center, angle, i.ToString());
 			// 360/btns is integer division, so a button count that does not divide 360 evenly
 			// leaves a gap before the first button. With 8 the step is exactly 45.
-			alpha += 360/btns;
+			angle += 360/btns;
 		} 
 	}
 	
@@ -181,37 +181,37 @@ public class InGameState : MonoBehaviour {
 			Rect hpRect = new Rect(0, 0, 200, 26);
 			hpRect.x = Screen.width - hpRect.width - 5;
 			hpRect.y = Screen.height - hpRect.height - 5;
-			Rect hpRectPlus = new Rect(hpRect.x+1, hpRect.y+1, hpRect.width-2, 24f);
-			Rect hpRectPlus2 = hpRectPlus;
+			Rect hpFillRect = new Rect(hpRect.x+1, hpRect.y+1, hpRect.width-2, 24f);
+			Rect hpTextRect = hpFillRect;
 			GUI.color = new Color(1.0f, 1.0f, 1.0f, 0.75f);
 			GUI.Label(hpRect, string.Empty, "HP bg");
 			GUI.color = Color.white;
 			GUI.color = new Color(0.3f, 0.3f, 0.3f, 0.9f);
-			hpRectPlus.x++;
-			hpRectPlus.y++;
-			hpRectPlus.height-=2;
+			hpFillRect.x++;
+			hpFillRect.y++;
+			hpFillRect.height-=2;
 			// Fill scales with hp/maxHP; hp above maxHP draws past the background and negative hp
 			// gives a negative width.
-			hpRectPlus.width = (hpRectPlus.width -2) * (NetPlayer.myNetPlayer.hp / NetPlayer.myNetPlayer.maxHP);
-			GUI.DrawTexture(hpRectPlus, allWhiteTex);
+			hpFillRect.width = (hpFillRect.width -2) * (NetPlayer.myNetPlayer.hp / NetPlayer.myNetPlayer.maxHP);
+			GUI.DrawTexture(hpFillRect, allWhiteTex);
 			GUI.color = Color.white;
 			GUI.color = Color.black;
-			hpRectPlus2.x += 2;
-			hpRectPlus2.y += 2;
-			GUI.Label(hpRectPlus2, "+", "HP plus");
+			hpTextRect.x += 2;
+			hpTextRect.y += 2;
+			GUI.Label(hpTextRect, "+", "HP plus");
 			GUI.color = Color.white;
-			hpRectPlus2.x -= 2;
-			hpRectPlus2.y -= 2;
-			GUI.Label(hpRectPlus2, "+", "HP plus");
+			hpTextRect.x -= 2;
+			hpTextRect.y -= 2;
+			GUI.Label(hpTextRect, "+", "HP plus");
 			string hpTxt = string.Format("{0}", Mathf.RoundToInt(NetPlayer.myNetPlayer.hp));
 			GUI.color = Color.black;
-			hpRectPlus2.x += 2; 
-			hpRectPlus2.y += 2;
-			GUI.Label(hpRectPlus2, hpTxt, "HP txt");
+			hpTextRect.x += 2; 
+			hpTextRect.y += 2;
+			GUI.Label(hpTextRect, hpTxt, "HP txt");
 			GUI.color = Color.white;
-			hpRectPlus2.x -= 2; 
-			hpRectPlus2.y -= 2;
-			GUI.Label(hpRectPlus2, hpTxt, "HP txt");
+			hpTextRect.x -= 2; 
+			hpTextRect.y -= 2;
+			GUI.Label(hpTextRect, hpTxt, "HP txt");
 			
 			if(Input.GetKey(KeyCode.Tab)) {
 				_drawMatchStats();

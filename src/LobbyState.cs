@@ -41,7 +41,7 @@ public class LobbyState : MonoBehaviour
 	/// GUILayout options so we don't generate garbage.
 	/// Scoreboard options
 	/// </summary>
-	GUILayoutOption width50 = GUILayout.Width(20f);
+	GUILayoutOption narrowColumnWidth = GUILayout.Width(20f);
 
     Vector2 gameModeScroll = Vector2.zero;
     Vector2 mapScroll = Vector2.zero;
@@ -479,11 +479,11 @@ public class LobbyState : MonoBehaviour
 	
 	void _drawMapSelector()
 	{
-		GUILayoutOption width1 = GUILayout.Width(577);
-		GUILayoutOption width2 = GUILayout.Width(180);
+		GUILayoutOption panelWidth = GUILayout.Width(577);
+		GUILayoutOption listWidth = GUILayout.Width(180);
 		
 		// Game mode list
-		GUILayout.BeginVertical("Panel", width1);
+		GUILayout.BeginVertical("Panel", panelWidth);
 		GUILayout.Label("Game mode", "Panel header dark", GUILayout.Height(30));
 		GUILayout.Space(10);
 		
@@ -491,7 +491,7 @@ public class LobbyState : MonoBehaviour
 		GUILayout.Space(10); // left padding on the selected game mode info
 		
 		// Left side with the game mode list
-		GUILayout.BeginVertical(width2);
+		GUILayout.BeginVertical(listWidth);
 		
 		gameModeScroll = GUILayout.BeginScrollView(gameModeScroll, false, true);
 		for(int i=0;i<_gameState.gameModes.Count;i++)
@@ -523,7 +523,7 @@ public class LobbyState : MonoBehaviour
 		GUILayout.Space(2);
 		
 		// Map
-		GUILayout.BeginVertical("Panel", width1);
+		GUILayout.BeginVertical("Panel", panelWidth);
 		GUILayout.Label("Map", "Panel header dark", GUILayout.Height(30));
 		GUILayout.Space(10);
 		
@@ -531,7 +531,7 @@ public class LobbyState : MonoBehaviour
 		GUILayout.Space(10); // left padding on the selected map info
 		
 		// Left side with the map list
-		GUILayout.BeginVertical(width2);
+		GUILayout.BeginVertical(listWidth);
 		
 		mapScroll = GUILayout.BeginScrollView(mapScroll);
 		for(int i=0;i<_gameState.mapList.Count;i++)
@@ -605,16 +605,16 @@ public class LobbyState : MonoBehaviour
                 Server.setTeam(player, (i < guards.Count) ? NetworkGame.TEAM_GUARDS : NetworkGame.TEAM_THIEVES);
             }
 
-            bool b = true;
+            bool teamsUnchanged = true;
             foreach (NetPlayer player in guards)
             {
-                if (player.team == NetworkGame.TEAM_THIEVES) { b = false; break; }
+                if (player.team == NetworkGame.TEAM_THIEVES) { teamsUnchanged = false; break; }
             }
             foreach (NetPlayer player in thieves)
             {
-                if (player.team == NetworkGame.TEAM_GUARDS) { b = false; break; }
+                if (player.team == NetworkGame.TEAM_GUARDS) { teamsUnchanged = false; break; }
             }
-            if (!b) break; 
+            if (!teamsUnchanged) break; 
         }
 
         Server._instance.sendSystemChatMsg(string.Format("Admin shuffled all players"), true, true);
@@ -630,10 +630,10 @@ public class LobbyState : MonoBehaviour
 		GUILayout.BeginHorizontal();
 			GUILayout.Space(14f);
 			GUILayout.Label("Name", "Lobby player name", GUILayout.Width(145));
-			GUILayout.Label("Lvl", "Lobby centered label", width50);
+			GUILayout.Label("Lvl", "Lobby centered label", narrowColumnWidth);
 			GUILayout.Label("K/D", "Lobby centered label", GUILayout.Width(28));
 			GUILayout.Space(2);
-			GUILayout.Label("Ping", "Lobby centered label", width50);
+			GUILayout.Label("Ping", "Lobby centered label", narrowColumnWidth);
 		GUILayout.EndHorizontal();
 		
 		foreach(NetPlayer player in NetPlayer.players)
@@ -676,13 +676,13 @@ public class LobbyState : MonoBehaviour
 			GUILayout.Label(content, "Lobby player name", GUILayout.Width(145));
 			
 			if(player.profile.public_session_token == "guest")
-				GUILayout.Label(string.Empty, "Lobby centered label", width50);
+				GUILayout.Label(string.Empty, "Lobby centered label", narrowColumnWidth);
 			else
-				GUILayout.Label(player.profile.level.ToString(), "Lobby centered label", width50);
+				GUILayout.Label(player.profile.level.ToString(), "Lobby centered label", narrowColumnWidth);
 			GUILayout.Label(string.Format("{0}/{1}", player.kills, player.deaths), "Lobby centered label", GUILayout.Width(30));
 			
 			string pingStr = (player.ping > 0)?player.ping.ToString():"0";
-			GUILayout.Label(pingStr, "Lobby centered label", width50);
+			GUILayout.Label(pingStr, "Lobby centered label", narrowColumnWidth);
 
 			if(Network.isServer && !player.networkView.isMine)
 			{

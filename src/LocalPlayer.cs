@@ -44,8 +44,8 @@ public class LocalPlayer : MonoBehaviour {
 	}
 	
 	public void useMaterialRecursive(Material mat) {
-		Transform characterPrefab = playerSkinnedMesh.transform.parent;
-	    SkinnedMeshRenderer[] renderers = characterPrefab.GetComponentsInChildren<SkinnedMeshRenderer>();
+		Transform characterModel = playerSkinnedMesh.transform.parent;
+	    SkinnedMeshRenderer[] renderers = characterModel.GetComponentsInChildren<SkinnedMeshRenderer>();
 	    foreach(SkinnedMeshRenderer rend in renderers) {
 	    	rend.material = mat;
 	    }
@@ -60,15 +60,15 @@ public class LocalPlayer : MonoBehaviour {
 			playerSkinnedMesh = null;
 		}
 		
-		Transform characterPrefab = Instantiate(model, Vector3.zero, Quaternion.identity) as Transform;
-	    characterPrefab.parent = transform;
-	    characterPrefab.localPosition = Vector3.zero;
-	    characterPrefab.localRotation = Quaternion.identity;
+		Transform characterModel = Instantiate(model, Vector3.zero, Quaternion.identity) as Transform;
+	    characterModel.parent = transform;
+	    characterModel.localPosition = Vector3.zero;
+	    characterModel.localRotation = Quaternion.identity;
 	    // Scale is reapplied after parenting, so the local scale equals model_scaling regardless
 	    // of the parent's scale.
-	    characterPrefab.localScale = new Vector3(model_scaling,model_scaling,model_scaling);
-	    playerSkinnedMesh = characterPrefab.GetComponentInChildren<SkinnedMeshRenderer>();
-	    Animator anim = characterPrefab.GetComponent<Animator>();
+	    characterModel.localScale = new Vector3(model_scaling,model_scaling,model_scaling);
+	    playerSkinnedMesh = characterModel.GetComponentInChildren<SkinnedMeshRenderer>();
+	    Animator anim = characterModel.GetComponent<Animator>();
 	    // Root motion is off so the rigidbody, not the animation, moves the player.
 	    anim.applyRootMotion = false;
 		anim.runtimeAnimatorController = animController;

@@ -30,15 +30,15 @@ public class MatchObjectiveUI : MonoBehaviour {
 		// The 50-pixel strip is vertically centred.
 		rect.y = (Screen.height-rect.height)/2f;
 		
-		string s = string.Format("Match objective: steal the {0} and escape", _objectiveName);
+		string shadowText = string.Format("Match objective: steal the {0} and escape", _objectiveName);
 		
-		string s2 = string.Format("Match objective: steal the <color={0}>{1}</color> and escape", Config.color_orangeText, _objectiveName);
+		string text = string.Format("Match objective: steal the <color={0}>{1}</color> and escape", Config.color_orangeText, _objectiveName);
 		
 		// Guards are not told which item is the target.
 		if(NetPlayer.myNetPlayer.team == NetworkGame.TEAM_GUARDS) {
-			s = "The thieves are going to steal something precious, defend the map!";
+			shadowText = "The thieves are going to steal something precious, defend the map!";
 		
-			s2 = "The thieves are going to steal something precious, defend the map!";
+			text = "The thieves are going to steal something precious, defend the map!";
 		}
 		
 		// The black copy drawn 2 px down and right is a drop shadow; the offset is undone before
@@ -46,12 +46,12 @@ public class MatchObjectiveUI : MonoBehaviour {
 		GUI.color = Color.black;
 		rect.x += 2;
 		rect.y += 2;
-		GUI.Label(rect, s, "InGame msg");
+		GUI.Label(rect, shadowText, "InGame msg");
 		
 		rect.x -= 2;
 		rect.y -= 2;
 		GUI.color = Color.white;
-		GUI.Label(rect, s2, "InGame msg");
+		GUI.Label(rect, text, "InGame msg");
 		
 	}
 	

@@ -504,11 +504,11 @@ public class NetPlayer : MonoBehaviour
 			Vector3 vicPos = victim.localPlayer != null ? victim.localPlayer.transform.position : victim.remotePlayer.transform.position;
 			vicPos.y = bulletHitPos.y;
 			
-			float ck = Vector3.Distance(vicPos, bulletHitPos);
+			float hitDist = Vector3.Distance(vicPos, bulletHitPos);
 			
-			if(ck > 0.5f)
+			if(hitDist > 0.5f)
 			{
-			    Debug.LogWarning("Devo correggere! dist: " + ck);
+			    Debug.LogWarning("Devo correggere! dist: " + hitDist);
 				
 				bulletHitPos = Vector3.Lerp(bulletHitPos, vicPos, 0.5f);
 			}
@@ -542,9 +542,9 @@ public class NetPlayer : MonoBehaviour
 		Vector3 vicPos = victim.localPlayer != null ? victim.localPlayer.transform.position : victim.remotePlayer.transform.position;
 		vicPos.y = bulletHitPos.y;
 	
-		float ck = Vector3.Distance(vicPos, bulletHitPos);
+		float hitDist = Vector3.Distance(vicPos, bulletHitPos);
 	
-		if(ck > 0.5f)
+		if(hitDist > 0.5f)
 		{
 			bulletHitPos = Vector3.Lerp(bulletHitPos, vicPos, 0.5f);
 		}
@@ -911,12 +911,12 @@ public class NetPlayer : MonoBehaviour
 	/// </summary>
 	public static int generateStok()
 	{
-		int _rstok = Random.Range(int.MinValue, int.MaxValue);
+		int stok = Random.Range(int.MinValue, int.MaxValue);
 		
-		if(_rstok == 0)
-			_rstok = 1;
+		if(stok == 0)
+			stok = 1;
 		
-		return _rstok;
+		return stok;
 	}
 	
 	public static NetPlayer myNetPlayer = null;

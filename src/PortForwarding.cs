@@ -16,9 +16,9 @@ class GatewayRetriever
   /// starting with "gateway". Throws if there is no such line. The caller uses the result as the
   /// router address.
   /// </summary>
-  public static string retrieveDefaultGatewayMac()
+  public static string retrieveDefaultGatewayIP()
   {
-    Debug.Log("[UPnP.retrieveDefaultGatewayMac]");
+    Debug.Log("[UPnP.retrieveDefaultGatewayIP]");
 
     string curPath = Application.dataPath;
     curPath = curPath.Substring(0, curPath.LastIndexOf(@"/")) + "/";
@@ -48,7 +48,7 @@ class GatewayRetriever
       string line = s.Trim();
       if(line.StartsWith("gateway"))
       {
-        //extract gateway mac address, in format ?:?:?:?:?:?
+        //extract the gateway IP address
         string[] words2;
         words2 = line.Split(' ');
         return words2[1].Trim();
@@ -118,8 +118,8 @@ public class UPnP
           if(Application.platform == RuntimePlatform.OSXPlayer ||
              Application.platform == RuntimePlatform.OSXEditor)
           {
-            string firewallMac = GatewayRetriever.retrieveDefaultGatewayMac();
-            _openFirewallPort(localmachineIP, firewallMac, port);
+            string firewallIP = GatewayRetriever.retrieveDefaultGatewayIP();
+            _openFirewallPort(localmachineIP, firewallIP, port);
           }
           else
           {

@@ -31,8 +31,8 @@ public class RemotePlayer : MonoBehaviour {
 	}
 	
 	public void useMaterialRecursive(Material mat) {
-		Transform characterPrefab = playerSkinnedMesh.transform.parent;
-		SkinnedMeshRenderer[] renderers = characterPrefab.GetComponentsInChildren<SkinnedMeshRenderer>();
+		Transform characterModel = playerSkinnedMesh.transform.parent;
+		SkinnedMeshRenderer[] renderers = characterModel.GetComponentsInChildren<SkinnedMeshRenderer>();
 		foreach(SkinnedMeshRenderer rend in renderers) {
 			rend.material = mat;
 		}
@@ -45,13 +45,13 @@ public class RemotePlayer : MonoBehaviour {
 			playerSkinnedMesh = null;
 		}
 		
-		Transform characterPrefab = Instantiate(model, Vector3.zero, Quaternion.identity) as Transform;
-		characterPrefab.parent = transform;
-		characterPrefab.localPosition = Vector3.zero;
-		characterPrefab.localRotation = Quaternion.identity;
-		characterPrefab.localScale = new Vector3(model_scaling,model_scaling,model_scaling);
-		playerSkinnedMesh = characterPrefab.GetComponentInChildren<SkinnedMeshRenderer>();
-		Animator anim = characterPrefab.GetComponent<Animator>();
+		Transform characterModel = Instantiate(model, Vector3.zero, Quaternion.identity) as Transform;
+		characterModel.parent = transform;
+		characterModel.localPosition = Vector3.zero;
+		characterModel.localRotation = Quaternion.identity;
+		characterModel.localScale = new Vector3(model_scaling,model_scaling,model_scaling);
+		playerSkinnedMesh = characterModel.GetComponentInChildren<SkinnedMeshRenderer>();
+		Animator anim = characterModel.GetComponent<Animator>();
 		anim.applyRootMotion = false;
 		anim.runtimeAnimatorController = animController;
 	}

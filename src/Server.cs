@@ -465,15 +465,15 @@ public class Server : MonoBehaviour {
 
     NetPlayer np = NetPlayer.findNetPlayer(viewID);
     
-    bool isThief = false;
+    bool hasObjective = false;
     foreach (InteractiveObjectTarget stolenObj in np.stolenObjects) {
       if (stolenObj.param1 == GameState.instance.match.thiefObjectiveName) {
-	isThief = true;
+	hasObjective = true;
 	break;
       }
     }
 
-    if (!isThief) {
+    if (!hasObjective) {
       return;
     }
     
@@ -1185,11 +1185,11 @@ public class Server : MonoBehaviour {
 
   
   [RPC]
-  void C_death(NetworkViewID killerID, NetworkViewID victim, NetworkMessageInfo info) {
+  void C_death(NetworkViewID killerID, NetworkViewID victimID, NetworkMessageInfo info) {
     fromServerOnlyMethod(info);
     
     NetPlayer killer = NetPlayer.findNetPlayer(killerID);
-    NetPlayer victimPlayer = NetPlayer.findNetPlayer(victim);
+    NetPlayer victimPlayer = NetPlayer.findNetPlayer(victimID);
     
     _chat.killText(killer, victimPlayer);
 
@@ -1522,7 +1522,7 @@ public class Server : MonoBehaviour {
 
   public int _getFreeSpawnPointIndex() {
 
-    int checkedIndex = 0;
+    int freeIndex = 0;
     
     for (int tries = 0; tries < 100; tries++) {
       int randomSpawnPoint = Random.Range(0, 10); // 10 sono gli spawn point generici !! gli altri 2 sono solo per i ladri e i poliziotti!
@@ -1537,12 +1537,12 @@ public class Server : MonoBehaviour {
       }
 	
       if (isFreeSpawnPoint) {
-	checkedIndex = randomSpawnPoint;
+	freeIndex = randomSpawnPoint;
 	break;
       }
     }
 
-    return checkedIndex;
+    return freeIndex;
   }
   
   public void sendSystemChatMsg(string msg, bool toThieves, bool toGuards) {
@@ -1622,9 +1622,9 @@ public class Server : MonoBehaviour {
       int nPlays_thief = int.Parse(node.Attributes["npt"].InnerText);
       int nWins_guard = int.Parse(node.Attributes["nwg"].InnerText);
       int nWins_thief = int.Parse(node.Attributes["nwt"].InnerText);
-      int ratingGained = int.Parse(node.Attributes["rt"].InnerText);
+      int rating = int.Parse(node.Attributes["rt"].InnerText);
       
-      networkView.RPC("C_setMatchResults", RPCMode.All, np.networkView.viewID, nPlays_guard, nPlays_thief, nWins_guard, nWins_thief, ratingGained);
+      networkView.RPC("C_setMatchResults", RPCMode.All, np.networkView.viewID, nPlays_guard, nPlays_thief, nWins_guard, nWins_thief, rating);
 
       do_sendMatchInfo();
     }

@@ -19,13 +19,13 @@ public class ServerInfo : IComparable {
 	}
 	
 	public void update() {
-		string[] sarr = hostData.comment.Split('|');
+		string[] tokens = hostData.comment.Split('|');
 		
 		// Fields come from the comment string split on '|': index 1 is the start time, 2 is "D"
 		// for dedicated, 4 is "G" for in game. A missing field or start time reads as none.
-		DateTime.TryParse(sarr.Length > 1 ? sarr[1] : string.Empty, out matchStartTime);
-		isDedicated = sarr.Length > 2 && sarr[2] == "D";
-		inGame = sarr.Length > 4 && sarr[4] == "G";
+		DateTime.TryParse(tokens.Length > 1 ? tokens[1] : string.Empty, out matchStartTime);
+		isDedicated = tokens.Length > 2 && tokens[2] == "D";
+		inGame = tokens.Length > 4 && tokens[4] == "G";
 		isFull = (hostData.connectedPlayers == hostData.playerLimit);
 		
 		// More players than the limit is treated as a match already running.

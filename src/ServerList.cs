@@ -26,12 +26,12 @@ public class ServerList {
 	public void addServer(HostData hd) {
 		
 		for (int i = 0; i < _servers.Count; i++) {
-			HostData hd2 = _servers[i].hostData;
-			if (hd.ip[0] == hd2.ip[0] && hd.port == hd2.port) {
+			HostData storedHost = _servers[i].hostData;
+			if (hd.ip[0] == storedHost.ip[0] && hd.port == storedHost.port) {
 				// Found it! just update
-				hd2.connectedPlayers = hd.connectedPlayers;
-				hd2.playerLimit = hd.playerLimit;
-				hd2.comment = hd.comment;
+				storedHost.connectedPlayers = hd.connectedPlayers;
+				storedHost.playerLimit = hd.playerLimit;
+				storedHost.comment = hd.comment;
 				_servers[i].alive = true;
 				return;
 			}
@@ -89,13 +89,13 @@ public class ServerList {
 		
 		// Ok, we are done!
 		
-		_sortList();
+		_updateServers();
 	}
 	
 	/// <summary>
-	/// Despite the name, this only reparses each server's comment and does not reorder the list.
+	/// Reparses each server's comment; the list keeps its order.
 	/// </summary>
-	private void _sortList() {
+	private void _updateServers() {
 		for (int i = 0; i < _servers.Count; i++) {
 			_servers[i].update();
 		}

@@ -152,7 +152,7 @@ public class ServerListState : MonoBehaviour
             }
   
             // Host comment is a '|' separated record: token 0 is "r" plus the revision, token 3
-            // the country, token 5 the player count, token 6 the NAT type.
+            // the country, token 5 the max players, token 6 the NAT type.
             string[] tokens = server.hostData.comment.Split('|');
             string special = string.Empty;
             // Hosts built from a different revision are hidden, so only compatible games are
@@ -165,20 +165,20 @@ public class ServerListState : MonoBehaviour
 
             string country = tokens[3];
 
-            // -1 means the player count was absent or unparsable and is shown as such.
-            int numPlayersConnected = -1;
+            // -1 means the max players was absent or unparsable and is shown as such.
+            int maxPlayers = -1;
             if (tokens.Length > 5)
             {
-                if (int.TryParse(tokens[5], out numPlayersConnected))
+                if (int.TryParse(tokens[5], out maxPlayers))
                 {
                     // A non-dedicated host is itself playing, so it counts as one more player: "3"
                     // from a listen server shows as 4.
                     if (!server.isDedicated)
-                        numPlayersConnected++;
+                        maxPlayers++;
                 }
                 else
                 {
-                    numPlayersConnected = -1;
+                    maxPlayers = -1;
                 }
             }
 
@@ -247,17 +247,17 @@ public class ServerListState : MonoBehaviour
                     min = 0;
                 }
                 
-                drawServerButton(string.Format("{0} {1}", serverName, special), string.Format("{0}:{1:00}", min, sec), server.isDedicated, server.hostData.passwordProtected, server.hostData.connectedPlayers, numPlayersConnected, country);
+                drawServerButton(string.Format("{0} {1}", serverName, special), string.Format("{0}:{1:00}", min, sec), server.isDedicated, server.hostData.passwordProtected, server.hostData.connectedPlayers, maxPlayers, country);
             }
             else if (server.isFull)
             {
-                drawServerButton(string.Format("{0} {1}", serverName, special), "Full", server.isDedicated, server.hostData.passwordProtected, server.hostData.connectedPlayers, numPlayersConnected, country);
+                drawServerButton(string.Format("{0} {1}", serverName, special), "Full", server.isDedicated, server.hostData.passwordProtected, server.hostData.connectedPlayers, maxPlayers, country);
             }
             else
             {
                 // Only open rows can start a connection; the chosen host is handed to the connect
                 // state before switching to it.
-                if (drawServerButton(string.Format("{0} {1}", serverName, special), "Open", server.isDedicated, server.hostData.passwordProtected, server.hostData.connectedPlayers, numPlayersConnected, country))
+                if (drawServerButton(string.Format("{0} {1}", serverName, special), "Open", server.isDedicated, server.hostData.passwordProtected, server.hostData.connectedPlayers, maxPlayers, country))
                 {
                     _gameState.state_connectToServer.hostData = server.hostData;
                     _gameState.useState("connect");

@@ -86,8 +86,8 @@ public class Utils {
     public static string CreateSha1Hash(string input)
     {
         SHA1 sha = new SHA1CryptoServiceProvider();
-        byte[] secStringBytes = System.Text.Encoding.Default.GetBytes(input);
-        byte[] hash = sha.ComputeHash(secStringBytes);
+        byte[] inputBytes = System.Text.Encoding.Default.GetBytes(input);
+        byte[] hash = sha.ComputeHash(inputBytes);
         return Convert.ToBase64String(hash);
     }
 }

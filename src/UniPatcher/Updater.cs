@@ -278,8 +278,8 @@ public class Updater : MonoBehaviour {
 	}
 	
 	private static bool _haveWritingPermission() {
-		string appdataPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-		if (appdataPath != string.Empty && Application.dataPath.Contains(appdataPath)) return false; // no Program Files folder off Windows
+		string programFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+		if (programFilesPath != string.Empty && Application.dataPath.Contains(programFilesPath)) return false; // no Program Files folder off Windows
 		if (Application.dataPath.Contains("Program Files")) return false;
 		return true;
 	}
