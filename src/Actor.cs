@@ -188,7 +188,7 @@ public class Actor : MonoBehaviour
 		origin.y ++;
 		_floorRay.origin = origin;
 
-		if( Physics.Raycast( _floorRay, out _floorRaycastHit, 100, (int)floorLayerMask ) )
+		if( Physics.Raycast( _floorRay, out _floorRaycastHit, 100, floorLayerMask ) )
 		{
 			_floorY = _floorRaycastHit.point.y;
 		}

@@ -112,7 +112,7 @@ public class ConnectState : MonoBehaviour {
 		if (connectingTimeout < -3) {
 			mustReturnToList = true;
 		} else if (connectingTimeout < 1) {
-			GUILayout.Label(string.Format("No response from the server. Try another"), "InGame msg");
+			GUILayout.Label("No response from the server. Try another", "InGame msg");
 		} else {
 			GUILayout.Label(string.Format("Waiting for server connection ({0:0})", connectingTimeout), "InGame msg");
 		}

@@ -88,14 +88,14 @@ public class GlobalChat : MonoBehaviour {
 		//controlla lo stato del gioco e lo invia al chatserver
 		if(GameState.instance.currentState is InGameState){
 			if(!_chatStatusInGame){
-				string msg = string.Format("/st|G");
+				string msg = "/st|G";
 
 				_sendMsg(msg);
 				_chatStatusInGame = true;
 			}
 		}else{
 			if(_chatStatusInGame){
-				string msg = string.Format("/st|I");
+				string msg = "/st|I";
 				
 				_sendMsg(msg);
 				_chatStatusInGame = false;
@@ -302,7 +302,7 @@ public class GlobalChat : MonoBehaviour {
 								
 								ChatUser nu	= new ChatUser();
 								nu.uid	= int.Parse(fields[j]);
-								nu.confirmed	= fields[j+1]=="1"? true : false;
+								nu.confirmed	= fields[j+1]=="1";
 								if(fields[j+2] == "1"){
 									nu.state	= ChatUser.State.ONLINE;
 								}else{
@@ -340,8 +340,7 @@ public class GlobalChat : MonoBehaviour {
 				}
 
 				if(lineT.StartsWith("say|")){
-					string msg = lineT;
-					msg = msg.Substring(4);
+					string msg = lineT.Substring(4);
 					
 					// The expected format is "say|uid|name|text"; text may itself contain '|'
 					// because only the first two are split off.

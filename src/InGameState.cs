@@ -1,6 +1,5 @@
 using UnityEngine;
 using System;
-using ICSharpCode.SharpZipLib.Zip;
 
 public class InGameState : MonoBehaviour {
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using ICSharpCode.SharpZipLib.Zip;
 
 public class LoadingMapState : MonoBehaviour {
 

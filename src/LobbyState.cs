@@ -438,7 +438,7 @@ public class LobbyState : MonoBehaviour
                 {
                     Server.setTeam(player, (player.team == NetworkGame.TEAM_GUARDS) ? NetworkGame.TEAM_THIEVES : NetworkGame.TEAM_GUARDS);
                 }
-                Server._instance.sendSystemChatMsg(string.Format("Admin switched all players"), true, true);
+                Server._instance.sendSystemChatMsg("Admin switched all players", true, true);
             }
 
             if (_gameState.match.opt_lockedTeams)
@@ -617,7 +617,7 @@ public class LobbyState : MonoBehaviour
             if (!teamsUnchanged) break; 
         }
 
-        Server._instance.sendSystemChatMsg(string.Format("Admin shuffled all players"), true, true);
+        Server._instance.sendSystemChatMsg("Admin shuffled all players", true, true);
     }
 
 	void _drawTeam( int team )

@@ -46,8 +46,7 @@ public class MatchReplay : MonoBehaviour {
 	
 		if(GameState.instance.currentState is InGameState) {
 			
-			float deltaTime = Time.fixedDeltaTime;
-			sample_time += deltaTime;
+			sample_time += Time.fixedDeltaTime;
 			
 			// A new sample is taken at most every 0.5 s of in-game time, plus the first one at
 			// once.

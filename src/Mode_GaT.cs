@@ -38,7 +38,7 @@ public class Mode_GaT : GameMode {
             // which may change stolenObjects during the loop.
             var stolenObjsCopy = new List<InteractiveObjectTarget>(victim.stolenObjects);
             foreach (var obj in stolenObjsCopy) {
-                UnityEngine.Debug.Log("Resetting state of stolen object: " + obj.name);
+                Debug.Log("Resetting state of stolen object: " + obj.name);
                 Server._instance.networkView.RPC("C_resetThiefTarget", RPCMode.All, obj.name);
             }
             // Checked before the Clear below, so the chat message only appears when something was
@@ -71,7 +71,7 @@ public class Mode_GaT : GameMode {
         if (leaver.team == NetworkGame.TEAM_THIEVES) {
             var stolenObjsCopy = new List<InteractiveObjectTarget>(leaver.stolenObjects);
             foreach (var obj in stolenObjsCopy) {
-                UnityEngine.Debug.Log("Resetting state of stolen object: " + obj.name);
+                Debug.Log("Resetting state of stolen object: " + obj.name);
                 Server._instance.networkView.RPC("C_resetThiefTarget", RPCMode.All, obj.name);
             }
             if (leaver.stolenObjects.Count != 0) {

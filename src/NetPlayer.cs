@@ -333,7 +333,7 @@ public class NetPlayer : MonoBehaviour
 			float elapsed = now - lastTime;
 			lastTime = Time.realtimeSinceStartup;
 
-			syncRate = Mathf.RoundToInt((float)syncCount / (float)elapsed);
+			syncRate = Mathf.RoundToInt((float)syncCount / elapsed);
 			
 			if(GameState.instance.currentState is InGameState)
 			{
@@ -763,7 +763,7 @@ public class NetPlayer : MonoBehaviour
 	}
 	
 	Vector3 lastSpeedSamplePos = Vector3.zero;
-	public Vector3 realLinVel = Vector2.zero;
+	public Vector3 realLinVel = Vector3.zero;
 	
 	public SafeInt nShotsLeftInMagazine = new SafeInt(0);
 	

@@ -218,7 +218,7 @@ public class UPnP
       s.SendTo(bQuery, bQuery.Length, SocketFlags.None, ip); //sendto
 
       IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
-      EndPoint tep = (EndPoint)ep;
+      EndPoint tep = ep;
       // Only the first 1024 bytes of the reply are read; unused bytes decode as NUL characters.
       byte[] reply = new byte[1024];
       s.ReceiveFrom(reply, ref tep); //recevicefrom

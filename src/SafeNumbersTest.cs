@@ -17,10 +17,10 @@ public class SafeNumbersTest : MonoBehaviour
 	void OnGUI()
 	{	
 		GUILayout.Label ("Get value: "+mySafeFloat.val);
-		GUILayout.Label("b0: "+(int)mySafeFloat.b0);
-		GUILayout.Label("b1: "+(int)mySafeFloat.b1);
-		GUILayout.Label("b2: "+(int)mySafeFloat.b2);
-		GUILayout.Label("b3: "+(int)mySafeFloat.b3);
+		GUILayout.Label("b0: "+mySafeFloat.b0);
+		GUILayout.Label("b1: "+mySafeFloat.b1);
+		GUILayout.Label("b2: "+mySafeFloat.b2);
+		GUILayout.Label("b3: "+mySafeFloat.b3);
 
 		floatInputText = GUILayout.TextField(floatInputText); 
 		// This parses on every GUI event. Text that is not a number, including an empty field,
@@ -32,10 +32,10 @@ public class SafeNumbersTest : MonoBehaviour
 
 
 		GUILayout.Label ("Get value: "+mySafeInt.val);
-		GUILayout.Label("b0: "+(int)mySafeInt.b0);
-		GUILayout.Label("b1: "+(int)mySafeInt.b1);
-		GUILayout.Label("b2: "+(int)mySafeInt.b2);
-		GUILayout.Label("b3: "+(int)mySafeInt.b3);
+		GUILayout.Label("b0: "+mySafeInt.b0);
+		GUILayout.Label("b1: "+mySafeInt.b1);
+		GUILayout.Label("b2: "+mySafeInt.b2);
+		GUILayout.Label("b3: "+mySafeInt.b3);
 
 		intInputText = GUILayout.TextField(intInputText); 
 		int i;

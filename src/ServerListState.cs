@@ -350,7 +350,7 @@ public class ServerListState : MonoBehaviour
         if (needPassword)
         {
             GUI.color = new Color(1, 1, 1, 0.5f);
-            GUI.Label(lastRect, string.Empty, needPassword ? "Locked": string.Empty);
+            GUI.Label(lastRect, string.Empty, "Locked");
             GUI.color = Color.white;
         }
 

@@ -147,7 +147,7 @@ public class UserProfile : MonoBehaviour
     {
         XmlElement el = doc.CreateElement(name);
         el.AppendChild(doc.CreateTextNode(val));
-        parent.AppendChild((el));
+        parent.AppendChild(el);
     }
 
     /// <summary>

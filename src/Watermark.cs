@@ -27,7 +27,7 @@ public class Watermark : MonoBehaviour
             return;
         }
 
-        text = string.Format("Of Guards And Thieves (beta)       www.norlara.com");
+        text = "Of Guards And Thieves (beta)       www.norlara.com";
     }
 
     /// <summary>

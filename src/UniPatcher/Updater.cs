@@ -259,8 +259,7 @@ public class Updater : MonoBehaviour {
 			
 			bool found = false;
 			foreach (FileInfo localFile in fileInfoList) {
-				string s = string.Empty;
-				if ((s + localFile.relFilename).ToLower() == fName.ToLower()) {
+				if (localFile.relFilename.ToLower() == fName.ToLower()) {
 					found = true;
 					if (localFile.hash != fHash) {
 						Debug.Log("[UPD] File is changed: " + localFile.relFilename);
@@ -398,11 +397,11 @@ public class Updater : MonoBehaviour {
 			clientSock.Close();
 			
 			_progressAction = "Validating";
-			_progressDetails = string.Format("{0}", shortName);
+			_progressDetails = shortName;
 			
 			yield return null;
 			
-			if (di.compressedSize != (long)contentLength) {
+			if (di.compressedSize != contentLength) {
 				Debug.LogError("Downloaded a corrupted file " + uri + " SIZE DIFFER");
 				Debug.LogError("Expected size: " + di.compressedSize);
 				Debug.LogError("Downloaded size: " + contentLength);
