@@ -207,7 +207,7 @@ public class GameState : MonoBehaviour
 		
 		if (dedicatedServer){
 			// Each dedicated instance picks a port 0..99 above the base, so several can run on one
-			// machine; with base 25000 the port is 25000..25099.
+			// machine; with the default base 5780 the port is 5780..5879.
 			Config.serverPort += Random.Range(0, 100);
 			
 			Application.targetFrameRate = 30;

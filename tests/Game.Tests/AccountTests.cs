@@ -14,7 +14,7 @@ using UnityEngine;
 using Xunit;
 using Debug = UnityEngine.Debug;
 
-/// <summary>Issue 3: launcher, account screens, news, credits, global chat, firewall and restart,
+/// <summary>The launcher, account screens, news, credits, global chat, firewall and restart,
 /// against the servers stand-in; the launcher's update files come from it on port 80.</summary>
 public class AccountTests : IDisposable
 {

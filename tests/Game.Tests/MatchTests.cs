@@ -6,7 +6,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Issue "the match works to its results": jobs 13, 14 and 18-21 and the match's rules,
+/// <summary>The match, results, replay, guard bot, pooled bullets, portal login and the match's rules,
 /// played by a host with its own player and, where a rule needs another player, a second game
 /// process joining it (PeerProcess).</summary>
 public class MatchTests
@@ -138,7 +138,7 @@ public class MatchTests
 		return lines;
 	}
 
-	// ---- job 13: the match ----
+	// ---- the match ----
 
 	[Fact]
 	public void GuardSeesTheHudAndMovesAimsShootsReloadsAndUsesTheMenus()
@@ -230,7 +230,7 @@ public class MatchTests
 		Assert.InRange(z - Pos(Me).z, 0.1f, 1f);
 	}
 
-	// ---- job 14: results ----
+	// ---- results ----
 
 	[Fact]
 	public void ThiefStealsTheObjectiveAndEscapesThenTheResultsAndTheNewRatingShow()
@@ -252,7 +252,7 @@ public class MatchTests
 		Play.Until("I'm ready!", 2);
 	}
 
-	// ---- job 18: replay ----
+	// ---- replay ----
 
 	[Fact]
 	public void ReplaySamplesEveryHalfSecondOfTheMatchAndResetsAtTheNextStart()
@@ -270,7 +270,7 @@ public class MatchTests
 		Assert.InRange(replay.samples_total, 0, 2);
 	}
 
-	// ---- job 19: guard bot ----
+	// ---- guard bot ----
 
 	[Fact]
 	public void GuardBotWalksToPoisAndTurnsToALitThiefInView()
@@ -306,7 +306,7 @@ public class MatchTests
 		}
 	}
 
-	// ---- job 20: pooled bullets ----
+	// ---- pooled bullets ----
 
 	[Fact]
 	public void PooledBulletsHitThePlayerOrTheLevelAndReturnToThePool()
@@ -332,7 +332,7 @@ public class MatchTests
 		}
 	}
 
-	// ---- job 21: web portal login ----
+	// ---- web portal login ----
 
 	[Fact]
 	public void PortalLoginFromTheWebPageAndItsHelpers()

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Issue 4: server list, join, host, lobby, errors, NAT test, dedicated server and UPnP
+/// <summary>The server list, join, host, lobby, errors, NAT test, dedicated server and UPnP
 /// across game processes (PeerProcess), then the rules they rest on.</summary>
 public class NetworkTests
 {

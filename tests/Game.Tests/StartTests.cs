@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-/// <summary>Issue "Build, start and CI": the debug screens and the way from the hardware check to login.</summary>
+/// <summary>The debug screens and the way from the hardware check to login.</summary>
 public class StartTests
 {
 	[Fact]
